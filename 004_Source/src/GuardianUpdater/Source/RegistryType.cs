@@ -1,0 +1,11 @@
+namespace GuardianUpdater
+{
+    public enum RegistryType
+    {
+        LocalMachine,
+        CurrentUser,
+        ClassesRoot,
+        Users,
+        CurrentConfig
+    }
+}
