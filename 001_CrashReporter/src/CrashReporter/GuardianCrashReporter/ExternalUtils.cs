@@ -103,6 +103,7 @@ namespace CrashReporter
 
         internal static void GenerateCrash()
         {
+            Crashes.GenerateTestCrash();
         }
     }
 }

@@ -60,6 +60,9 @@ namespace CrashReporter
             folderPaths.Add(WindowsLogonComponent.UpdateChecker, configObj["UpdateChecker"]["LogFile"]["FolderName"].ToString());
             namePrefixes.Add(WindowsLogonComponent.UpdateChecker, configObj["UpdateChecker"]["LogFile"]["NamePrefix"].ToString());
 
+            folderPaths.Add(WindowsLogonComponent.MFAUtils, configObj["MFAUtils"]["LogFile"]["FolderName"].ToString());
+            namePrefixes.Add(WindowsLogonComponent.MFAUtils, configObj["MFAUtils"]["LogFile"]["NamePrefix"].ToString());
+
         }
 
         public static string instLocation = GetExePathFromAssembly();
@@ -80,6 +83,7 @@ namespace CrashReporter
                 {
                     files = Directory.GetFiles(folder);
                 }
+                Array.Sort(files);
 
                 if (files.Length >= n)
                 {
@@ -120,6 +124,7 @@ namespace CrashReporter
             {
                 files = Directory.GetFiles(folderName);
             }
+            Array.Sort(files);
 
             if (files.Length >= n)
             {

@@ -1,0 +1,13 @@
+namespace CrashReporter
+{
+    public enum WindowsLogonComponent
+    {
+        None,
+        Provider,
+        Manager,
+        Updater,
+        UpdateChecker,
+        MFAUtils,
+        LocalServer
+    }
+}
