@@ -4,7 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using GuardianDSNN;
+using static GuardianLocalServerSrvc.GuardianDSNN;
 using GuardianLocalServerSrvc.Utils;
 using Microsoft.AppCenter.Crashes;
 

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace GuardianUpdateChecker
 {
-    class AES256
+    partial class AES256
     {
         public static string Encrypt(string domain, string userid, string data)
         {

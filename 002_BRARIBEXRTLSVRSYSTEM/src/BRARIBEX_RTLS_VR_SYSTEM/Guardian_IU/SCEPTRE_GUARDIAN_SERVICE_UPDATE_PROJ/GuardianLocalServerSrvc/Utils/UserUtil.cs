@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.DirectoryServices.AccountManagement;
+using GuardianUpdateChecker;
 using System.IO;
 using System.Text;
 using static GuardianLocalServerSrvc.Utils.LoggingUtils;
