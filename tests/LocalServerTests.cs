@@ -16,49 +16,27 @@ namespace GuardianTests
     // The local server as its callers (provider, manager, GuardianMFA, update checker) reach it: JSON over NetMQ.
     public class LocalServerTests : InstallFolderTest
     {
-        private class TestService : GuardianLocalServerSvrc
-        {
-            public void StartService() => OnStart(new string[0]);
-            public void StopService() => OnStop();
-        }
-
-        private static int nextPort = 20000 + new Random().Next(20000);
-        private readonly string serverAddress;
-        private readonly string updateCheckerAddress;
+        private TestLocalServer service;
         private readonly string dataFile;
 
         public LocalServerTests()
         {
-            var config = (JObject)Config.DeepClone();
-            serverAddress = "tcp://127.0.0.1:" + Interlocked.Add(ref nextPort, 2);
-            updateCheckerAddress = "tcp://127.0.0.1:" + (nextPort + 1);
-            config["Common"]["LocalServerAddress"] = serverAddress;
-            config["LocalServer"]["Basic"]["UpdaterRespAddress"] = updateCheckerAddress;
-            WriteFile("config.json", config.ToString());
             dataFile = Path.Combine(Dir, "\\guardian.dat"); // Environment.SystemDirectory + "\\guardian.dat" on Mono
         }
 
-        private TestService Start()
+        private TestLocalServer Start()
         {
-            var service = new TestService();
-            service.StartService();
-            return service;
+            return service = TestLocalServer.Start(Dir);
         }
 
         private JObject Ask(string request)
         {
-            using (var client = new RequestSocket(serverAddress))
-            {
-                client.SendFrame(request);
-                string reply;
-                Assert.True(client.TryReceiveFrameString(TimeSpan.FromSeconds(20), out reply));
-                return JObject.Parse(reply);
-            }
+            return service.Ask(request);
         }
 
         private static string User(string userId, string guardianId, string token = "tok", string path = "/addUser")
         {
-            return new JObject { ["path"] = path, ["domain"] = "PC1", ["userId"] = userId, ["displayName"] = userId + " name", ["guardianId"] = guardianId, ["token"] = token }.ToString();
+            return TestLocalServer.User(userId, guardianId, token, path);
         }
 
         [Fact]
@@ -124,7 +102,7 @@ namespace GuardianTests
                 var service = Start();
                 try
                 {
-                    using (var updateChecker = new ResponseSocket(updateCheckerAddress))
+                    using (var updateChecker = new ResponseSocket(service.UpdateCheckerAddress))
                     {
                         Ask(User("alice", "Alice@Example.com"));
                         var reply = Ask(User("alice", "Alice@Example.com", AES256.Encrypt("PC1", "alice", password), "/passwordLoginAttempt"));
@@ -202,6 +180,7 @@ namespace GuardianTests
         [Fact]
         public void TheServiceRunsUnderMonoServiceAndKeepsAccountsAcrossARestart()
         {
+            var config = TestLocalServer.WriteConfig(Dir);
             var lockFile = Path.Combine(Dir, "service.lock");
             Action start = () =>
             {
@@ -221,11 +200,11 @@ namespace GuardianTests
             start();
             try
             {
-                Assert.Equal(0, (int)Ask(User("alice", "Alice@Example.com"))["rcod"]);
+                Assert.Equal(0, (int)TestLocalServer.Ask(config, User("alice", "Alice@Example.com"))["rcod"]);
                 stop();
                 Assert.False(File.Exists(lockFile));
                 start();
-                Assert.Equal("alice", Ask("{\"path\":\"/usersAll\"}")["data"]["users"][0]["UserID"].ToString());
+                Assert.Equal("alice", TestLocalServer.Ask(config, "{\"path\":\"/usersAll\"}")["data"]["users"][0]["UserID"].ToString());
             }
             finally
             {

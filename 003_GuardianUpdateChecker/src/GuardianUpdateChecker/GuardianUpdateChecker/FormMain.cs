@@ -549,7 +549,7 @@ namespace GuardianUpdateChecker
 
         private void GoToGuardianUpdaterToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + "\\GuardianUpdater.exe");
+            Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "GuardianUpdater.exe"));
         }
 
         private void OneMinToolStripMenuItem_Click(object sender, EventArgs e)
@@ -601,7 +601,7 @@ namespace GuardianUpdateChecker
             {
                 if (!this.openGuardianManager && !justShowingUpdate)
                 {
-                    Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + "\\GuardianUpdater.exe");
+                    Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "GuardianUpdater.exe"));
                 }
             }
         }
