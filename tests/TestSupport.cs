@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using GuardianLocalServerSrvc;
@@ -37,6 +40,24 @@ namespace GuardianTests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, path)));
             File.WriteAllText(Path.Combine(Dir, path), text);
+        }
+
+        // Whether a process runs whose command line holds these words (Mono lists every program as mono-sgen).
+        internal static bool IsRunning(string commandLine)
+        {
+            return Directory.GetDirectories("/proc").Any(p => ReadOrEmpty(p + "/cmdline").Replace('\0', ' ').Contains(commandLine));
+        }
+
+        private static string ReadOrEmpty(string path)
+        {
+            try
+            {
+                return File.ReadAllText(path);
+            }
+            catch (Exception)
+            {
+                return "";
+            }
         }
 
         protected static T Field<T>(object owner, string name)
@@ -93,6 +114,57 @@ namespace GuardianTests
         public static string User(string userId, string guardianId, string token = "tok", string path = "/addUser")
         {
             return new JObject { ["path"] = path, ["domain"] = "PC1", ["userId"] = userId, ["displayName"] = userId + " name", ["guardianId"] = guardianId, ["token"] = token }.ToString();
+        }
+    }
+
+    // The update web server (IIS): serves the files put into it, 404 for the others.
+    public sealed class TestUpdateServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+        public readonly string Address = "http://localhost:" + (40000 + new Random().Next(10000));
+
+        public TestUpdateServer()
+        {
+            listener.Prefixes.Add(Address + "/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public void Offer(string version, string url = "http://localhost/GuardianForWindows.zip")
+        {
+            lock (Files)
+            {
+                Files["/version.xml"] = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><GuardianForWindows><version>" + version + "</version><url>" + url + "</url></GuardianForWindows>");
+            }
+        }
+
+        private void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (HttpListenerException)
+                {
+                    return; // stopped
+                }
+                byte[] body;
+                lock (Files)
+                {
+                    context.Response.StatusCode = Files.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
+                }
+                context.Response.OutputStream.Write(body ?? new byte[0], 0, body?.Length ?? 0);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
         }
     }
 }

@@ -24,20 +24,15 @@ namespace GuardianTests
         public FormMain Form;
         public List<string> BalloonsAtStart;
         public readonly HashSet<string> Shown = new HashSet<string>();
-        public string VersionXml = Offer("9.0.0.0");
-        private readonly HttpListener updateServer = new HttpListener();
+        public readonly TestUpdateServer UpdateServer = new TestUpdateServer();
 
         public UpdateCheckerFixture()
         {
-            var port = 40000 + new Random().Next(10000);
-            updateServer.Prefixes.Add("http://localhost:" + port + "/");
-            updateServer.Start();
-            new Thread(ServeVersionXml) { IsBackground = true }.Start();
-
+            UpdateServer.Offer("9.0.0.0");
             LocalServer = TestLocalServer.Start(Dir);
             LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
             var config = (JObject)LocalServer.Config.DeepClone();
-            config["Updater"]["Basic"]["IISAddress"] = "http://localhost:" + port;
+            config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
             GServer.SetConfig(config);
 
             var started = new ManualResetEvent(false);
@@ -60,23 +55,6 @@ namespace GuardianTests
         public T OnUi<T>(Func<T> action)
         {
             return (T)Form.Invoke(action);
-        }
-
-        public static string Offer(string version)
-        {
-            return "<?xml version=\"1.0\"?><GuardianForWindows><version>" + version + "</version><url>http://localhost/GuardianForWindows.zip</url></GuardianForWindows>";
-        }
-
-        private void ServeVersionXml()
-        {
-            while (updateServer.IsListening)
-            {
-                var context = updateServer.GetContext();
-                var body = Encoding.UTF8.GetBytes(VersionXml ?? "");
-                context.Response.StatusCode = VersionXml != null && context.Request.Url.AbsolutePath == "/version.xml" ? 200 : 404;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }
         }
 
         // The balloons on the screen, as "title|text" (Mono shows each in a BalloonWindow form).
@@ -111,7 +89,7 @@ namespace GuardianTests
 
         public new void Dispose()
         {
-            updateServer.Stop();
+            UpdateServer.Dispose();
             LocalServer.StopService();
             base.Dispose();
         }
@@ -161,16 +139,16 @@ namespace GuardianTests
             var needUpdate = typeof(FormMain).GetMethod("NeedUpdate", BindingFlags.Instance | BindingFlags.NonPublic);
             try
             {
-                fixture.VersionXml = UpdateCheckerFixture.Offer("0.9.9.9");
+                fixture.UpdateServer.Offer("0.9.9.9");
                 Assert.False((bool)needUpdate.Invoke(form, null));
-                fixture.VersionXml = UpdateCheckerFixture.Offer("1.0.0.1");
+                fixture.UpdateServer.Offer("1.0.0.1");
                 Assert.True((bool)needUpdate.Invoke(form, null));
-                fixture.VersionXml = null; // the update server answers 404
+                fixture.UpdateServer.Files.Clear(); // the update server answers 404
                 Assert.False((bool)needUpdate.Invoke(form, null));
             }
             finally
             {
-                fixture.VersionXml = UpdateCheckerFixture.Offer("9.0.0.0");
+                fixture.UpdateServer.Offer("9.0.0.0");
             }
         }
 
@@ -215,7 +193,7 @@ namespace GuardianTests
         [Fact]
         public void KeepsTheCrashReporterRunning()
         {
-            Func<bool> running = () => Directory.GetDirectories("/proc").Any(p => ReadOrEmpty(p + "/cmdline").Contains("GuardianCrashReporter.exe\0startup"));
+            Func<bool> running = () => InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup");
             for (int i = 0; i < 100 && running(); i++)
             {
                 Thread.Sleep(100);
@@ -238,18 +216,6 @@ namespace GuardianTests
             finally
             {
                 Environment.CurrentDirectory = home;
-            }
-        }
-
-        private static string ReadOrEmpty(string path)
-        {
-            try
-            {
-                return File.ReadAllText(path);
-            }
-            catch (Exception)
-            {
-                return "";
             }
         }
 
