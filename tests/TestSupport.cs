@@ -36,6 +36,15 @@ namespace GuardianTests
             Directory.Delete(Dir, true);
         }
 
+        // The install folder: the programs as the build puts them.
+        protected void Install()
+        {
+            foreach (var file in Directory.GetFiles(BinDir).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
+            {
+                File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)), true);
+            }
+        }
+
         protected void WriteFile(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Dir, path)));

@@ -2,93 +2,95 @@ extern alias updatechecker;
 
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using updatechecker::GuardianUpdateChecker;
-using AES256 = GuardianUpdateChecker.AES256;
-using Text = updatechecker::GuardianUpdateChecker.Resources;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using AES256 = GuardianUpdateChecker.AES256;
+using Text = updatechecker::GuardianUpdateChecker.Resources;
 
 namespace GuardianTests
 {
-    // One update checker in the tray for the whole class, beside a running local server and an update web server.
+    // GuardianUpdateChecker.exe running from an install folder of its own, beside a local server and an update web server.
+    // Its balloons are read off the X server: Mono names each balloon window after its text.
     public class UpdateCheckerFixture : InstallFolderTest
     {
         public readonly TestLocalServer LocalServer;
-        public FormMain Form;
-        public List<string> BalloonsAtStart;
-        public readonly HashSet<string> Shown = new HashSet<string>();
         public readonly TestUpdateServer UpdateServer = new TestUpdateServer();
+        public readonly JObject Config;
+        private readonly List<Process> trays = new List<Process>();
+        private readonly List<string> balloons = new List<string>();
+        private volatile bool watching = true;
 
         public UpdateCheckerFixture()
         {
             UpdateServer.Offer("9.0.0.0");
+            Install();
             LocalServer = TestLocalServer.Start(Dir);
             LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
-            var config = (JObject)LocalServer.Config.DeepClone();
-            config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
-            GServer.SetConfig(config);
-
-            var started = new ManualResetEvent(false);
-            var ui = new Thread(() =>
-            {
-                Form = new FormMain(new string[0]);
-                BalloonsAtStart = Balloons();
-                var recorder = new System.Windows.Forms.Timer { Interval = 50 };
-                recorder.Tick += (s, e) => { lock (Shown) Shown.UnionWith(Balloons()); };
-                recorder.Start();
-                started.Set();
-                Application.Run(Form);
-            }) { IsBackground = true };
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            started.WaitOne();
+            Config = (JObject)LocalServer.Config.DeepClone();
+            Config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
+            File.WriteAllText(Path.Combine(Dir, "config.json"), Config.ToString());
+            File.WriteAllText(Path.Combine(Dir, "accounts.txt"), "alice:secret\n");
+            Environment.SetEnvironmentVariable("WINDOWS_ACCOUNTS", Path.Combine(Dir, "accounts.txt"));
+            new Thread(WatchBalloons) { IsBackground = true }.Start();
+            StartTray();
         }
 
-        // Runs on the tray program's own thread, as its menu and balloons do.
-        public T OnUi<T>(Func<T> action)
+        public void StartTray()
         {
-            return (T)Form.Invoke(action);
+            trays.Add(Process.Start(new ProcessStartInfo("mono", "GuardianUpdateChecker.exe") { WorkingDirectory = Dir, UseShellExecute = false }));
         }
 
-        // The balloons on the screen, as "title|text" (Mono shows each in a BalloonWindow form).
-        public static List<string> Balloons()
+        private void WatchBalloons()
         {
-            var shown = new List<string>();
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList().Where(f => f.GetType().Name == "BalloonWindow"))
+            while (watching)
             {
-                var type = form.GetType();
-                var flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
-                shown.Add(type.GetProperty("Title", flags).GetValue(form) + "|" + type.GetProperty("Text", flags).GetValue(form));
-            }
-            return shown;
-        }
-
-        // Waits until the balloon has been shown (each shows for 600 ms only).
-        public bool WaitForBalloon(string balloon)
-        {
-            for (int i = 0; i < 150; i++)
-            {
-                lock (Shown)
+                var tree = Process.Start(new ProcessStartInfo("xwininfo", "-root -children") { UseShellExecute = false, RedirectStandardOutput = true });
+                var shown = tree.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains("\": ()")).Select(l => l.Split('"')[1]).ToList();
+                tree.WaitForExit();
+                lock (balloons)
                 {
-                    if (Shown.Remove(balloon))
+                    foreach (var text in shown.Distinct())
                     {
-                        return true;
+                        // count each balloon window once: a balloon of the same text shown again is a new window
+                        var windows = shown.Count(s => s == text);
+                        while (balloons.Count(b => b == text) < windows)
+                        {
+                            balloons.Add(text);
+                        }
                     }
                 }
                 Thread.Sleep(100);
             }
-            return false;
+        }
+
+        public int WaitForBalloons(string text, int count)
+        {
+            for (int i = 0; i < 200 && Shown(text) < count; i++)
+            {
+                Thread.Sleep(100);
+            }
+            return Shown(text);
+        }
+
+        public int Shown(string text)
+        {
+            lock (balloons)
+            {
+                return balloons.Count(b => b == text);
+            }
         }
 
         public new void Dispose()
         {
+            watching = false;
+            trays.ForEach(t => t.Kill());
             UpdateServer.Dispose();
             LocalServer.StopService();
             base.Dispose();
@@ -98,80 +100,140 @@ namespace GuardianTests
     public class UpdateCheckerTests : IClassFixture<UpdateCheckerFixture>
     {
         private readonly UpdateCheckerFixture fixture;
-        private readonly FormMain form;
 
         public UpdateCheckerTests(UpdateCheckerFixture fixture)
         {
             this.fixture = fixture;
-            form = fixture.Form;
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
-        private void Click(string menuItem)
-        {
-            fixture.OnUi(() => { Field<ToolStripMenuItem>(form, menuItem).PerformClick(); return 0; });
         }
 
         [Fact]
-        public void StartsInTheTrayWithItsMenuAndOffersTheNewerVersion()
+        public void OffersTheNewerVersionOfTheUpdateServer()
         {
-            Assert.True(Field<NotifyIcon>(form, "notifyIcon_updater").Visible);
-            Assert.False(form.ShowInTaskbar);
-            Assert.Contains(Text.EN.NotificationTitle + "|" + Text.EN.UpdaterNotification, fixture.BalloonsAtStart);
-            Assert.Equal(Text.EN.GotoGuardianUpdater, Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text);
-            var korean = fixture.OnUi(() =>
-            {
-                form.SyncLanguage("ko-KR");
-                var texts = Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>(form, "snoozeeToolStripMenuItem").Text;
-                form.SyncLanguage("en-US");
-                return texts;
-            });
-            Assert.Equal(Text.KR.GotoGuardianUpdater + "|" + Text.KR.Snooze_e, korean);
-        }
-
-        [Fact]
-        public void AnUpdateIsOfferedOnlyWhenTheServedVersionIsNewerThanThisBuild()
-        {
-            var needUpdate = typeof(FormMain).GetMethod("NeedUpdate", BindingFlags.Instance | BindingFlags.NonPublic);
-            try
-            {
-                fixture.UpdateServer.Offer("0.9.9.9");
-                Assert.False((bool)needUpdate.Invoke(form, null));
-                fixture.UpdateServer.Offer("1.0.0.1");
-                Assert.True((bool)needUpdate.Invoke(form, null));
-                fixture.UpdateServer.Files.Clear(); // the update server answers 404
-                Assert.False((bool)needUpdate.Invoke(form, null));
-            }
-            finally
-            {
-                fixture.UpdateServer.Offer("9.0.0.0");
-            }
+            Assert.True(fixture.WaitForBalloons(Text.EN.UpdaterNotification, 1) >= 1);
         }
 
         [Fact]
         public void TellsWhenTheLocalServerIsNotRunning()
         {
             // On Mono every other process is listed as mono-sgen, so this balloon always shows here.
-            Assert.True(fixture.WaitForBalloon(Text.EN.NotificationLocalServerFailed + "|" + Text.EN.NotificationLocalServerContext));
+            Assert.True(fixture.WaitForBalloons(Text.EN.NotificationLocalServerContext, 1) >= 1);
         }
 
         [Fact]
-        public void AWrongWindowsPasswordIsPushedByTheLocalServerAndFoundByThePoll()
+        public void AWrongWindowsPasswordIsPushedByTheLocalServerAndFoundByThePollAtStart()
         {
-            var balloon = Text.EN.NotificationWrongPassword + "|" + Text.EN.NotificationWrongPasswordContext.Replace("{%user}", "alice");
-            File.WriteAllText(Path.Combine(fixture.Dir, "accounts.txt"), "alice:secret\n");
-            Environment.SetEnvironmentVariable("WINDOWS_ACCOUNTS", Path.Combine(fixture.Dir, "accounts.txt"));
-
+            var balloon = Text.EN.NotificationWrongPasswordContext.Replace("{%user}", "alice");
             var reply = fixture.LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com", AES256.Encrypt("PC1", "alice", "old password"), "/passwordLoginAttempt"));
             Assert.Equal(1, (int)reply["rcod"]);
-            Assert.True(fixture.WaitForBalloon(balloon));
+            var pushed = fixture.WaitForBalloons(balloon, 1);
+            Assert.Equal(1, pushed);
 
-            Click("snoozeaToolStripMenuItem"); // restarts the checks: the poll asks /passwordChangedNotif at once
-            Assert.True(fixture.WaitForBalloon(balloon));
+            fixture.StartTray(); // a second tray program asks /passwordChangedNotif when it starts
+            Assert.Equal(2, fixture.WaitForBalloons(balloon, 2));
+        }
+
+        [Fact]
+        public void KeepsTheCrashReporterRunning()
+        {
+            for (int i = 0; i < 200 && !InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup"));
+        }
+    }
+
+    // The tray form itself, in this process: its menu, the version check and the update-complete start.
+    public class UpdateCheckerFormTests : InstallFolderTest
+    {
+        private static FormMain form;
+        private static List<string> balloonsAtStart;
+        private static readonly TestUpdateServer UpdateServer = new TestUpdateServer();
+
+        public UpdateCheckerFormTests()
+        {
+            if (form == null)
+            {
+                var config = TestLocalServer.WriteConfig(Dir); // no local server: the form's own checks wait for it
+                config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
+                GServer.SetConfig(config);
+                OutsideTheTestContext(() =>
+                {
+                    form = new FormMain(new[] { "updatecomplete" });
+                    balloonsAtStart = Balloons();
+                });
+            }
+        }
+
+        // The form's checks run as async void methods; off the test's synchronization context, which would wait for them.
+        private static void OutsideTheTestContext(Action action)
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            if (failure != null)
+            {
+                throw failure;
+            }
+        }
+
+        private static T Field<T>(string name)
+        {
+            return (T)typeof(FormMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        private static List<string> Balloons()
+        {
+            var flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
+            return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow")
+                .Select(f => f.GetType().GetProperty("Title", flags).GetValue(f) + "|" + f.GetType().GetProperty("Text", flags).GetValue(f)).ToList();
+        }
+
+        [Fact]
+        public void UpdateCompleteShowsTheInstalledVersion()
+        {
+            var version = typeof(FormMain).Assembly.GetName().Version.ToString();
+            Assert.Contains(Text.EN.NotificationTitle + "|" + Text.EN.NotificationUpdateComplete.Replace("{%version}", version), balloonsAtStart);
+            Assert.True(Field<NotifyIcon>("notifyIcon_updater").Visible);
+            Assert.False(form.ShowInTaskbar);
+        }
+
+        [Fact]
+        public void TheMenuIsInEnglishOrKorean()
+        {
+            Assert.Equal(Text.EN.GotoGuardianUpdater, Field<ToolStripMenuItem>("goToGuardianUpdaterToolStripMenuItem").Text);
+            OutsideTheTestContext(() => form.SyncLanguage("ko-KR"));
+            Assert.Equal(Text.KR.GotoGuardianUpdater + "|" + Text.KR.Snooze_e,
+                Field<ToolStripMenuItem>("goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>("snoozeeToolStripMenuItem").Text);
+            OutsideTheTestContext(() => form.SyncLanguage("en-US"));
+        }
+
+        [Fact]
+        public void AnUpdateIsOfferedOnlyWhenTheServedVersionIsNewerThanThisBuild()
+        {
+            var needUpdate = typeof(FormMain).GetMethod("NeedUpdate", BindingFlags.Instance | BindingFlags.NonPublic);
+            var answers = new List<bool>();
+            foreach (var version in new[] { "0.9.9.9", "1.0.0.1", null })
+            {
+                UpdateServer.Files.Clear(); // no version: the update server answers 404
+                if (version != null)
+                {
+                    UpdateServer.Offer(version);
+                }
+                OutsideTheTestContext(() => answers.Add((bool)needUpdate.Invoke(form, null)));
+            }
+            Assert.Equal(new[] { false, true, false }, answers);
         }
 
         [Fact]
@@ -184,54 +246,9 @@ namespace GuardianTests
             };
             foreach (var item in intervals)
             {
-                Click(item.Key);
-                Assert.Equal(item.Value, fixture.OnUi(() => form.checkTimeGap));
-                Thread.Sleep(500);
+                OutsideTheTestContext(() => Field<ToolStripMenuItem>(item.Key).PerformClick());
+                Assert.Equal(item.Value, form.checkTimeGap);
             }
-        }
-
-        [Fact]
-        public void KeepsTheCrashReporterRunning()
-        {
-            Func<bool> running = () => InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup");
-            for (int i = 0; i < 100 && running(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.False(running());
-
-            var home = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = InstallFolderTest.BinDir; // the install folder, where the program starts its siblings
-            try
-            {
-                Click("snoozedToolStripMenuItem"); // restarts the checks, the crash reporter check among them
-                bool started = false;
-                for (int i = 0; i < 100 && !started; i++)
-                {
-                    Thread.Sleep(100);
-                    started = running();
-                }
-                Assert.True(started);
-            }
-            finally
-            {
-                Environment.CurrentDirectory = home;
-            }
-        }
-
-        [Fact]
-        public void UpdateCompleteShowsTheInstalledVersion()
-        {
-            GServer.updaterRespAddr = "tcp://127.0.0.1:" + (50000 + new Random().Next(10000));
-            var version = typeof(FormMain).Assembly.GetName().Version.ToString();
-            var balloons = fixture.OnUi(() =>
-            {
-                using (new FormMain(new[] { "updatecomplete" }))
-                {
-                    return UpdateCheckerFixture.Balloons();
-                }
-            });
-            Assert.Contains(Text.EN.NotificationTitle + "|" + Text.EN.NotificationUpdateComplete.Replace("{%version}", version), balloons);
         }
     }
 }

@@ -32,15 +32,6 @@ namespace GuardianTests
             base.Dispose();
         }
 
-        // The install folder: the programs as the build puts them, with this test's config.json.
-        private void Install()
-        {
-            foreach (var file in Directory.GetFiles(BinDir).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll")))
-            {
-                File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)), true);
-            }
-        }
-
         private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 300 && !condition(); i++)

@@ -87,9 +87,12 @@ namespace GuardianUpdater
 
         public void SetNecessaryRegistryValue(string installFolder)
         {
-            Registry.LocalMachine.CreateSubKey(RegistryLocation).Close();
-            RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "InstallLocation", installFolder, RegistryValueKind.String);
-            RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "Version", InstalledVersion.ToString(), RegistryValueKind.String);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryLocation))
+            {
+                RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "InstallLocation", installFolder, RegistryValueKind.String);
+                RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "Version", InstalledVersion.ToString(), RegistryValueKind.String);
+                key.Flush();
+            }
         }
 
         // Replaces the files of the install folder with the downloaded ones, the local server stopped meanwhile.
