@@ -123,6 +123,8 @@ namespace GuardianTests
         public void AWrongWindowsPasswordIsPushedByTheLocalServerAndFoundByThePollAtStart()
         {
             var balloon = Text.EN.NotificationWrongPasswordContext.Replace("{%user}", "alice");
+            fixture.WaitForBalloons(Text.EN.NotificationLocalServerContext, 1); // the tray has started its checks
+            Thread.Sleep(2000);
             var reply = fixture.LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com", AES256.Encrypt("PC1", "alice", "old password"), "/passwordLoginAttempt"));
             Assert.Equal(1, (int)reply["rcod"]);
             var pushed = fixture.WaitForBalloons(balloon, 1);
@@ -239,15 +241,20 @@ namespace GuardianTests
         [Fact]
         public void SnoozeItemsSetTheCheckInterval()
         {
-            var intervals = new Dictionary<string, int>
+            var intervals = new Dictionary<string, string>
             {
-                { "snoozeaToolStripMenuItem", 30000 }, { "snoozebToolStripMenuItem", 60000 }, { "snoozecToolStripMenuItem", 300000 },
-                { "snoozeeToolStripMenuItem", 3600000 }, { "snoozedToolStripMenuItem", 600000 }
+                { "snoozeaToolStripMenuItem", "30000" }, { "snoozebToolStripMenuItem", "60000" }, { "snoozecToolStripMenuItem", "300000" },
+                { "snoozedToolStripMenuItem", "600000" }, { "snoozeeToolStripMenuItem", "3600000" }
             };
+            File.WriteAllText(Path.Combine(Dir, "config.json"), TestLocalServer.WriteConfig(Dir).ToString());
             foreach (var item in intervals)
             {
-                OutsideTheTestContext(() => Field<ToolStripMenuItem>(item.Key).PerformClick());
-                Assert.Equal(item.Value, form.checkTimeGap);
+                var driver = Process.Start(new ProcessStartInfo("mono", "TrayDriver.exe \"" + Path.Combine(Dir, "config.json") + "\" " + item.Key)
+                {
+                    WorkingDirectory = BinDir, UseShellExecute = false, RedirectStandardOutput = true
+                });
+                Assert.Equal(item.Value, driver.StandardOutput.ReadToEnd().Trim());
+                driver.WaitForExit();
             }
         }
     }
