@@ -22,7 +22,6 @@ namespace GuardianTests
     {
         public readonly TestLocalServer LocalServer;
         public readonly TestUpdateServer UpdateServer = new TestUpdateServer();
-        public readonly JObject Config;
         private readonly List<Process> trays = new List<Process>();
         private readonly List<string> balloons = new List<string>();
         private volatile bool watching = true;
@@ -33,9 +32,9 @@ namespace GuardianTests
             Install();
             LocalServer = TestLocalServer.Start(Dir);
             LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
-            Config = (JObject)LocalServer.Config.DeepClone();
-            Config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
-            File.WriteAllText(Path.Combine(Dir, "config.json"), Config.ToString());
+            var config = (JObject)LocalServer.Config.DeepClone();
+            config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
+            File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
             File.WriteAllText(Path.Combine(Dir, "accounts.txt"), "alice:secret\n");
             Environment.SetEnvironmentVariable("WINDOWS_ACCOUNTS", Path.Combine(Dir, "accounts.txt"));
             new Thread(WatchBalloons) { IsBackground = true }.Start();
