@@ -82,9 +82,14 @@ namespace GuardianTests
 
         public JObject Config { get; private set; }
 
-        public static JObject WriteConfig(string dir)
+        public static JObject WriteConfig(string dir, string guardianHost = null)
         {
             var config = (JObject)InstallFolderTest.Config.DeepClone();
+            if (guardianHost != null)
+            {
+                config["Common"]["GuardianHostAddress"] = guardianHost;
+                config["LocalServer"]["Basic"]["WebsocketAuthTimeout"] = config["LocalServer"]["Basic"]["QRAuthTimeout"] = "3000";
+            }
             var port = Interlocked.Add(ref nextPort, 2);
             config["Common"]["LocalServerAddress"] = "tcp://127.0.0.1:" + port;
             config["LocalServer"]["Basic"]["UpdaterRespAddress"] = config["UpdateChecker"]["Basic"]["UpdaterRespAddress"] = "tcp://127.0.0.1:" + (port + 1);
@@ -92,9 +97,9 @@ namespace GuardianTests
             return config;
         }
 
-        public static TestLocalServer Start(string dir)
+        public static TestLocalServer Start(string dir, string guardianHost = null)
         {
-            var config = WriteConfig(dir);
+            var config = WriteConfig(dir, guardianHost);
             var server = new TestLocalServer { Config = config };
             server.OnStart(new string[0]);
             return server;
