@@ -189,11 +189,6 @@ namespace GuardianTests
             }
         }
 
-        private static T Field<T>(string name)
-        {
-            return (T)typeof(FormMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
         private static List<string> Balloons()
         {
             var flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly;
@@ -206,17 +201,17 @@ namespace GuardianTests
         {
             var version = typeof(FormMain).Assembly.GetName().Version.ToString();
             Assert.Contains(Text.EN.NotificationTitle + "|" + Text.EN.NotificationUpdateComplete.Replace("{%version}", version), balloonsAtStart);
-            Assert.True(Field<NotifyIcon>("notifyIcon_updater").Visible);
+            Assert.True(Field<NotifyIcon>(form, "notifyIcon_updater").Visible);
             Assert.False(form.ShowInTaskbar);
         }
 
         [Fact]
         public void TheMenuIsInEnglishOrKorean()
         {
-            Assert.Equal(Text.EN.GotoGuardianUpdater, Field<ToolStripMenuItem>("goToGuardianUpdaterToolStripMenuItem").Text);
+            Assert.Equal(Text.EN.GotoGuardianUpdater, Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text);
             OutsideTheTestContext(() => form.SyncLanguage("ko-KR"));
             Assert.Equal(Text.KR.GotoGuardianUpdater + "|" + Text.KR.Snooze_e,
-                Field<ToolStripMenuItem>("goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>("snoozeeToolStripMenuItem").Text);
+                Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>(form, "snoozeeToolStripMenuItem").Text);
             OutsideTheTestContext(() => form.SyncLanguage("en-US"));
         }
 
