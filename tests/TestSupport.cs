@@ -69,6 +69,15 @@ namespace GuardianTests
             }
         }
 
+        protected static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
+        }
+
         protected static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
@@ -107,7 +116,14 @@ namespace GuardianTests
 
         public string UpdateCheckerAddress => Config["UpdateChecker"]["Basic"]["UpdaterRespAddress"].ToString();
 
-        public void StopService() => OnStop();
+        // Stops as the service host does, once the socket loop has let go of its socket: a NetMQ socket disposed under a
+        // receive that waits in another thread can leave that thread spinning, which the service process ends but this one does not.
+        public void StopService()
+        {
+            ((CancellationTokenSource)typeof(GuardianLocalServerSvrc).GetField("serverCts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this)).Cancel();
+            Ask("{\"path\":\"/usersAll\"}");
+            OnStop();
+        }
 
         public JObject Ask(string request)
         {

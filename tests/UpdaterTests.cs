@@ -32,15 +32,6 @@ namespace GuardianTests
             base.Dispose();
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
-        }
-
         [Fact]
         public void AnUpdateIsOfferedOnlyWhenTheServedVersionIsNewerThanThisBuild()
         {

@@ -1,24 +1,87 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using GuardianUpdateChecker;
+using MFAUtils;
 using Newtonsoft.Json.Linq;
 
 namespace GuardianTests
 {
     // TrayDriver.exe <config.json> <menu item>: clicks the item of a tray form and prints the check interval.
     // The clicked checks show balloons from background threads, which Mono's X11 driver serves only in a process of their own.
+    // TrayDriver.exe <config.json> mfa <provider|none|guardianid <index>> [button...]: runs a GuardianMFA window as its Program does, in a process
+    // whose one UI thread gets the window's await continuations (Mono posts them to the first UI thread of a process) and from a folder that holds
+    // the QR logo (Application.StartupPath). Chooses the Guardian ID at <index>, clicks the buttons 2 s apart, closes the boxes that open,
+    // and prints what it shows: "qr <qrId> <decoded QR code>", "ids <id,id>", "box <title>|<text on one line>", "closed <countdown>".
     static class TrayDriver
     {
         static void Main(string[] args)
         {
+            if (args[1] == "mfa")
+            {
+                RunMFAForm(args);
+                return;
+            }
             typeof(FormMain).Assembly.GetType("GuardianUpdateChecker.GServer").GetMethod("SetConfig", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, new object[] { JObject.Parse(File.ReadAllText(args[0])) });
             var form = new FormMain(new[] { "updatecomplete" });
             ((ToolStripMenuItem)typeof(FormMain).GetField(args[1], BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
             Console.WriteLine(form.checkTimeGap);
             Environment.Exit(0);
+        }
+
+        static void RunMFAForm(string[] args)
+        {
+            GServer.SetConfig(JObject.Parse(File.ReadAllText(args[0])));
+            var boxes = new Timer { Interval = 200 };
+            boxes.Tick += (sender, e) =>
+            {
+                foreach (var box in Application.OpenForms.OfType<MessageBoxForm>().Where(f => f.Visible).ToList())
+                {
+                    Console.WriteLine("box " + Field<Label>(box, "FormTitle").Text + "|" + Field<Label>(box, "InfoContx").Text.Replace('\n', ' '));
+                    box.Close();
+                }
+            };
+            boxes.Start();
+            var clicks = new Queue<string>(args.Skip(3));
+            Form form;
+            if (args[2] == "guardianid")
+            {
+                form = new SelectUserKey();
+                var list = Field<ListBox>(form, "UserKeyList");
+                Console.WriteLine("ids " + string.Join(",", list.Items.Cast<string>()));
+                list.SelectedIndex = int.Parse(clicks.Dequeue());
+            }
+            else
+            {
+                form = new QRCodeForm(args[2] == "provider" ? new[] { "provider" } : new string[0]);
+                var qrCode = Field<PictureBox>(form, "QRCodeBoxOuter").Image as Bitmap;
+                Console.WriteLine("qr " + Field<string>(form, "qrId") + " " + (qrCode == null ? "" : new ZXing.BarcodeReader().Decode(qrCode)?.Text));
+            }
+            form.FormClosed += (sender, e) => Console.WriteLine("closed " + (form is QRCodeForm ? Field<Label>(form, "TimeoutLabel").Text : ""));
+            var steps = new Timer { Interval = 2000 };
+            steps.Tick += (sender, e) =>
+            {
+                if (clicks.Count > 0)
+                {
+                    Field<Button>(form, clicks.Dequeue()).PerformClick();
+                }
+            };
+            form.Shown += (sender, e) => steps.Start();
+            if (!form.IsDisposed)
+            {
+                Application.Run(form);
+            }
+            Environment.Exit(0);
+        }
+
+        static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
     }
 }

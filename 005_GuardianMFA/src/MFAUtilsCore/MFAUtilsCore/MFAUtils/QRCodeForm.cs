@@ -302,7 +302,7 @@ namespace MFAUtils
             Graphics g = Graphics.FromImage(qrCode);
             g.DrawImage(bitmap, new Point((qrCode.Width - bitmap.Width) / 2, (qrCode.Height - bitmap.Height) / 2));
 
-            QRCodeBoxOuter.Image = qrCode;
+            QRCodeBoxOuter.Image = new Bitmap(qrCode); // an opaque copy: Mono shows the renderer's 24-bit bitmap as transparent
         }
 
         private void CancelQR_Click(object sender, EventArgs e)

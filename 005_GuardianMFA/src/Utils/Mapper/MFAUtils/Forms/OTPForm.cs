@@ -285,6 +285,7 @@ namespace MFAUtils {
             btnNo.TabIndex = 7;
             btnNo.Text = "No";
             btnNo.UseVisualStyleBackColor = true;
+            btnNo.Click += (sender, e) => Close();
             // 
             // OTPForm
             // 
