@@ -111,7 +111,7 @@ namespace GuardianTests
                     Assert.Equal((int)expected, (int)checkedLogin["rcod"]);
                     if (answer == null)
                     {
-                        Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(3)); // WebsocketAuthTimeout
+                        Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(6)); // WebsocketAuthTimeout
                     }
                     if (answer == "AUTHCOMPLETED")
                     {

@@ -97,7 +97,7 @@ namespace GuardianTests
             if (guardianHost != null)
             {
                 config["Common"]["GuardianHostAddress"] = guardianHost;
-                config["LocalServer"]["Basic"]["WebsocketAuthTimeout"] = config["LocalServer"]["Basic"]["QRAuthTimeout"] = "3000";
+                config["LocalServer"]["Basic"]["WebsocketAuthTimeout"] = config["LocalServer"]["Basic"]["QRAuthTimeout"] = "6000";
             }
             var port = Interlocked.Add(ref nextPort, 2);
             config["Common"]["LocalServerAddress"] = "tcp://127.0.0.1:" + port;
@@ -121,7 +121,11 @@ namespace GuardianTests
         public void StopService()
         {
             ((CancellationTokenSource)typeof(GuardianLocalServerSvrc).GetField("serverCts", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(this)).Cancel();
-            Ask("{\"path\":\"/usersAll\"}");
+            using (var client = new RequestSocket(Config["Common"]["LocalServerAddress"].ToString()))
+            {
+                client.SendFrame("{\"path\":\"/usersAll\"}"); // the last request the loop serves
+                client.TryReceiveFrameString(TimeSpan.FromSeconds(5), out _);
+            }
             OnStop();
         }
 
