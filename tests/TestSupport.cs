@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,6 +34,10 @@ namespace GuardianTests
         public void Dispose()
         {
             Environment.CurrentDirectory = home;
+            foreach (var lockFile in Directory.GetFiles(Dir, "*.lock")) // a service that did not stop would spin once its folder is gone
+            {
+                Process.Start("kill", "-KILL " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            }
             Directory.Delete(Dir, true);
         }
 
