@@ -29,7 +29,7 @@ namespace GuardianTests
             typeof(FormMain).Assembly.GetType("GuardianUpdateChecker.GServer").GetMethod("SetConfig", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, new object[] { JObject.Parse(File.ReadAllText(args[0])) });
             var form = new FormMain(new[] { "updatecomplete" });
-            ((ToolStripMenuItem)typeof(FormMain).GetField(args[1], BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).PerformClick();
+            Field<ToolStripMenuItem>(form, args[1]).PerformClick();
             Console.WriteLine(form.checkTimeGap);
             Environment.Exit(0);
         }
