@@ -100,12 +100,21 @@ namespace GuardianTests
             {
                 service.Ask(TestLocalServer.User("carol", "carol@example.com", "tokC"));
                 service.Ask(TestLocalServer.User("carol", "carol2@example.com", "tokC"));
-                foreach (var answer in new[] { "AUTHCOMPLETED", "AUTHCANCELED", "CancelBtn" })
+                var boxes = new Dictionary<string, string>
+                {
+                    { "AUTHCANCELED", "box " + EN.ErrorFailed + "|" + EN.DefaultFailed.Replace('\n', ' ') }, { "down", "box " + EN.ErrorFailed + "|" + EN.ErrorNoInternet }
+                };
+                foreach (var answer in new[] { "AUTHCOMPLETED", "AUTHCANCELED", "CancelBtn", "down" })
                 {
                     Assert.Equal(0, (int)service.Ask("{\"path\":\"/reqAndAuthN\",\"domain\":\"PC1\",\"userId\":\"carol\"}")["rcod"]);
-                    var window = StartWindow(service.Config, "guardianid", "1", "LoginBtn", answer == "CancelBtn" ? answer : "");
+                    var config = (JObject)service.Config.DeepClone();
+                    if (answer == "down")
+                    {
+                        config["Common"]["GuardianHostAddress"] = "https://localhost:1"; // no Guardian server there
+                    }
+                    var window = StartWindow(config, "guardianid", "1", "LoginBtn", answer == "CancelBtn" ? answer : "");
                     Assert.Equal("ids carol@example.com,carol2@example.com", Shown(window));
-                    if (answer != "CancelBtn")
+                    if (answer.StartsWith("AUTH"))
                     {
                         var answered = false; // once the request has reached the Guardian server
                         WaitFor(() => answered = answered || guardian.Request("POST", "/phone/answer?userKey=carol2@example.com&status=" + answer) != null);
@@ -120,7 +129,7 @@ namespace GuardianTests
                         var mfa = service.Ask("{\"path\":\"/getMFAResultN\",\"domain\":\"PC1\",\"userId\":\"carol\"}");
                         Assert.Equal("200|tokC|carol2@example.com", mfa["rcod"] + "|" + mfa["data"]["token"] + "|" + mfa["data"]["userKey"]);
                     }
-                    var box = answer == "AUTHCANCELED" ? new[] { "box " + EN.ErrorFailed + "|" + EN.DefaultFailed.Replace('\n', ' ') } : new string[0];
+                    var box = boxes.ContainsKey(answer) ? new[] { boxes[answer] } : new string[0];
                     Assert.Equal(box.Concat(new[] { "closed " }), shown);
                 }
                 Assert.Null(guardian.Request("POST", "/phone/answer?userKey=carol2@example.com&status=AUTHCOMPLETED")); // Cancel deleted it
@@ -212,8 +221,7 @@ namespace GuardianTests
             config["MFAUtils"]["Basic"]["QRAuthTimeout"] = "soon";
             File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
             var mfa = Process.Start(new ProcessStartInfo("mono", "GuardianMFA.exe 2001") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardError = true });
-            WaitFor(() => IsRunning("GuardianCrashReporter.exe mfautils"));
-            Process.Start("pkill", "-f \"GuardianCrashReporter.exe mfautils\"").WaitForExit();
+            WaitForProcess("GuardianCrashReporter.exe mfautils", mfa.Id).Kill();
             Assert.True(mfa.WaitForExit(20000));
             Assert.NotEqual(0, mfa.ExitCode);
         }

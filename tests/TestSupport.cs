@@ -56,10 +56,18 @@ namespace GuardianTests
             File.WriteAllText(Path.Combine(Dir, path), text);
         }
 
-        // Whether a process runs whose command line holds these words (Mono lists every program as mono-sgen).
-        internal static bool IsRunning(string commandLine)
+        // The processes whose command line holds these words (Mono lists every program as mono-sgen), started by the parent (0: by any).
+        internal static List<int> Pids(string commandLine, int parent)
         {
-            return Directory.GetDirectories("/proc").Any(p => ReadOrEmpty(p + "/cmdline").Replace('\0', ' ').Contains(commandLine));
+            return Directory.GetDirectories("/proc").Where(p => Path.GetFileName(p).All(char.IsDigit) && ReadOrEmpty(p + "/cmdline").Replace('\0', ' ').Contains(commandLine)
+                && (parent == 0 || ReadOrEmpty(p + "/stat").Split(')').Last().Split(' ')[2] == parent.ToString())).Select(p => int.Parse(Path.GetFileName(p))).ToList();
+        }
+
+        // The first such process, once it runs.
+        protected static Process WaitForProcess(string commandLine, int parent)
+        {
+            WaitFor(() => Pids(commandLine, parent).Count > 0);
+            return Process.GetProcessById(Pids(commandLine, parent)[0]);
         }
 
         private static string ReadOrEmpty(string path)

@@ -16,9 +16,9 @@ using Text = updatechecker::GuardianUpdateChecker.Resources;
 
 namespace GuardianTests
 {
-    // GuardianUpdateChecker.exe running from an install folder of its own, beside a local server and an update web server.
+    // GuardianUpdateChecker.exe running from an install folder of its own, beside a local server (or none) and an update web server.
     // Its balloons are read off the X server: Mono names each balloon window after its text.
-    public class UpdateCheckerFixture : InstallFolderTest
+    public class UpdateCheckerFixture : InstallFolderTest, IDisposable
     {
         public readonly TestLocalServer LocalServer;
         public readonly TestUpdateServer UpdateServer = new TestUpdateServer();
@@ -26,13 +26,21 @@ namespace GuardianTests
         private readonly List<string> balloons = new List<string>();
         private volatile bool watching = true;
 
-        public UpdateCheckerFixture()
+        public UpdateCheckerFixture() : this(true)
+        {
+        }
+
+        internal UpdateCheckerFixture(bool withLocalServer)
         {
             UpdateServer.Offer("9.0.0.0");
             Install();
-            LocalServer = TestLocalServer.Start(Dir);
-            LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
-            var config = (JObject)LocalServer.Config.DeepClone();
+            var config = TestLocalServer.WriteConfig(Dir); // the addresses of a local server that does not run
+            if (withLocalServer)
+            {
+                LocalServer = TestLocalServer.Start(Dir);
+                LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
+                config = (JObject)LocalServer.Config.DeepClone();
+            }
             config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
             File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
             File.WriteAllText(Path.Combine(Dir, "accounts.txt"), "alice:secret\n");
@@ -91,7 +99,7 @@ namespace GuardianTests
             watching = false;
             trays.ForEach(t => t.Kill());
             UpdateServer.Dispose();
-            LocalServer.StopService();
+            LocalServer?.StopService();
             base.Dispose();
         }
     }
@@ -112,13 +120,6 @@ namespace GuardianTests
         }
 
         [Fact]
-        public void TellsWhenTheLocalServerIsNotRunning()
-        {
-            // On Mono every other process is listed as mono-sgen, so this balloon always shows here.
-            Assert.True(fixture.WaitForBalloons(Text.EN.NotificationLocalServerContext, 1) >= 1);
-        }
-
-        [Fact]
         public void AWrongWindowsPasswordIsPushedByTheLocalServerAndFoundByThePollAtStart()
         {
             var balloon = Text.EN.NotificationWrongPasswordContext.Replace("{%user}", "alice");
@@ -136,11 +137,23 @@ namespace GuardianTests
         [Fact]
         public void KeepsTheCrashReporterRunning()
         {
-            for (int i = 0; i < 200 && !InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup"); i++)
+            for (int i = 0; i < 200 && InstallFolderTest.Pids("GuardianCrashReporter.exe startup", 0).Count == 0; i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.True(InstallFolderTest.IsRunning("GuardianCrashReporter.exe startup"));
+            Assert.NotEmpty(InstallFolderTest.Pids("GuardianCrashReporter.exe startup", 0));
+        }
+    }
+
+    public class UpdateCheckerWithoutLocalServerTests
+    {
+        [Fact]
+        public void TellsWhenTheLocalServerIsNotRunning()
+        {
+            using (var tray = new UpdateCheckerFixture(false))
+            {
+                Assert.True(tray.WaitForBalloons(Text.EN.NotificationLocalServerContext, 1) >= 1);
+            }
         }
     }
 
@@ -250,6 +263,23 @@ namespace GuardianTests
                 Assert.Equal(item.Value, driver.StandardOutput.ReadToEnd().Trim());
                 driver.WaitForExit();
             }
+        }
+
+        [Fact]
+        public void GoToItemsStartTheManagerAndTheUpdaterOfTheInstallFolder()
+        {
+            Install();
+            var config = TestLocalServer.WriteConfig(Dir);
+            foreach (var item in new[] { "goToGuardianManagerToolStripMenuItem", "goToGuardianUpdaterToolStripMenuItem" })
+            {
+                Process.Start(new ProcessStartInfo("mono", "TrayDriver.exe config.json " + item) { WorkingDirectory = Dir, UseShellExecute = false }).WaitForExit();
+            }
+            var manager = WaitForProcess(Path.Combine(Dir, "GuardianManager.exe"), 0);
+            var updater = WaitForProcess(Path.Combine(Dir, "GuardianUpdater.exe"), 0);
+            Assert.Equal(0, (int)TestLocalServer.Ask(config, "{\"path\":\"/usersAll\"}")["rcod"]); // the updater has started the local server
+            GuardianUpdater.ServiceUtils.StopService("GuardianLocalServerSrvc", 10000);
+            manager.Kill();
+            updater.Kill();
         }
     }
 }

@@ -38,7 +38,7 @@ namespace GuardianTests
             var server = GServerIIS.GetInstance();
             updateServer.Offer("1.0.0.1", "http://localhost/p.zip");
             Assert.True(server.CheckForUpdate());
-            Assert.Equal("1.0.0.1|http://localhost/p.zip", server.OfferedVersion + "|" + server.PackageUrl);
+            Assert.Equal("1.0.0.1|http://localhost/p.zip", GServerIIS.offeredVersion + "|" + GServerIIS.packageUrl);
             updateServer.Offer("1.0.0.0");
             Assert.False(server.CheckForUpdate());
             updateServer.Files.Clear();
@@ -134,8 +134,7 @@ namespace GuardianTests
         public void ExtractWithoutAFolderStartsTheCrashReporterAndFails()
         {
             var updater = Process.Start(new ProcessStartInfo("mono", "GuardianUpdater.exe extract") { WorkingDirectory = BinDir, UseShellExecute = false });
-            WaitFor(() => IsRunning("GuardianCrashReporter.exe updater"));
-            Process.Start("pkill", "-f \"GuardianCrashReporter.exe updater\"").WaitForExit();
+            WaitForProcess("GuardianCrashReporter.exe updater", updater.Id).Kill();
             Assert.True(updater.WaitForExit(20000));
             Assert.NotEqual(0, updater.ExitCode);
         }

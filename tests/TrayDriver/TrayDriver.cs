@@ -47,6 +47,9 @@ namespace GuardianTests
                 }
             };
             boxes.Start();
+            var deadline = new Timer { Interval = 90000 };
+            deadline.Tick += (sender, e) => Environment.Exit(1); // a window that never closes
+            deadline.Start();
             var clicks = new Queue<string>(args.Skip(3));
             Form form;
             if (args[2] == "guardianid")

@@ -537,7 +537,7 @@ namespace GuardianUpdateChecker
 
         private void OpenToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + "\\GuardianManager.exe");
+            Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "GuardianManager.exe"));
         }
 
         private void ExitToolStripMenuItem_Click(object sender, EventArgs e)
@@ -595,7 +595,7 @@ namespace GuardianUpdateChecker
             if (this.openGuardianManager && !justShowingUpdate)
             {
                 this.openGuardianManager = false;
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + "\\GuardianManager.exe");
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "GuardianManager.exe"));
             }
             else
             {
@@ -613,7 +613,7 @@ namespace GuardianUpdateChecker
 
         private void RunManager(object sender, EventArgs e)
         {
-            Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + "\\GuardianManager.exe");
+            Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "GuardianManager.exe"));
         }
         #endregion
     }

@@ -23,10 +23,9 @@ namespace GuardianUpdater
         private static string iisAddress;
         private static string xmlDB;
 
-        public static Version InstalledVersion => Assembly.GetExecutingAssembly().GetName().Version;
-
-        public Version OfferedVersion { get; private set; }
-        public string PackageUrl { get; private set; }
+        public static readonly Version installedVersion = Assembly.GetExecutingAssembly().GetName().Version;
+        public static Version offeredVersion;
+        public static string packageUrl;
 
         internal static void SetConfig(JObject updaterConfig)
         {
@@ -45,8 +44,8 @@ namespace GuardianUpdater
             try
             {
                 XElement offer = XDocument.Load(iisAddress + xmlDB).Root;
-                OfferedVersion = new Version(offer.Element("version").Value);
-                PackageUrl = offer.Element("url").Value;
+                offeredVersion = new Version(offer.Element("version").Value);
+                packageUrl = offer.Element("url").Value;
             }
             catch (Exception e)
             {
@@ -54,8 +53,8 @@ namespace GuardianUpdater
                 log.Error(e.StackTrace);
                 return false;
             }
-            log.Debug("Installed " + InstalledVersion + ", offered " + OfferedVersion);
-            return InstalledVersion.CompareTo(OfferedVersion) < 0;
+            log.Debug("Installed " + installedVersion + ", offered " + offeredVersion);
+            return installedVersion.CompareTo(offeredVersion) < 0;
         }
 
         public void DownloadUpdate()
@@ -66,10 +65,10 @@ namespace GuardianUpdater
             {
                 using (var client = new WebClient())
                 {
-                    client.DownloadFile(PackageUrl, package);
+                    client.DownloadFile(packageUrl, package);
                 }
                 ZipFile.ExtractToDirectory(package, TempUpdateFolder);
-                log.Info("Update " + OfferedVersion + " unpacked into " + TempUpdateFolder);
+                log.Info("Update " + offeredVersion + " unpacked into " + TempUpdateFolder);
             }
             finally
             {
@@ -90,7 +89,7 @@ namespace GuardianUpdater
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryLocation))
             {
                 RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "InstallLocation", installFolder, RegistryValueKind.String);
-                RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "Version", InstalledVersion.ToString(), RegistryValueKind.String);
+                RegistryUtils.SetRegValue(RegistryType.LocalMachine, RegistryLocation, "Version", installedVersion.ToString(), RegistryValueKind.String);
                 key.Flush();
             }
         }
