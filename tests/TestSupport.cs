@@ -66,8 +66,9 @@ namespace GuardianTests
         // The first such process, once it runs.
         protected static Process WaitForProcess(string commandLine, int parent)
         {
-            WaitFor(() => Pids(commandLine, parent).Count > 0);
-            return Process.GetProcessById(Pids(commandLine, parent)[0]);
+            List<int> pids = null;
+            WaitFor(() => (pids = Pids(commandLine, parent)).Count > 0);
+            return Process.GetProcessById(pids[0]);
         }
 
         private static string ReadOrEmpty(string path)

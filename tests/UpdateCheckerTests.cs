@@ -34,12 +34,16 @@ namespace GuardianTests
         {
             UpdateServer.Offer("9.0.0.0");
             Install();
-            var config = TestLocalServer.WriteConfig(Dir); // the addresses of a local server that does not run
+            JObject config;
             if (withLocalServer)
             {
                 LocalServer = TestLocalServer.Start(Dir);
                 LocalServer.Ask(TestLocalServer.User("alice", "Alice@Example.com"));
                 config = (JObject)LocalServer.Config.DeepClone();
+            }
+            else
+            {
+                config = TestLocalServer.WriteConfig(Dir); // the addresses of a local server that does not run
             }
             config["Updater"]["Basic"]["IISAddress"] = UpdateServer.Address;
             File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
