@@ -191,9 +191,13 @@ namespace GuardianTests
             {
                 var pid = int.Parse(File.ReadAllText(lockFile).Trim());
                 Process.Start("kill", "-TERM " + pid).WaitForExit();
-                for (int i = 0; i < 100 && File.Exists(lockFile); i++)
+                for (int i = 0; i < 100 && (File.Exists(lockFile) || Pids(Dir, 0).Contains(pid)); i++)
                 {
                     Thread.Sleep(100);
+                }
+                if (Pids(Dir, 0).Contains(pid))
+                {
+                    Process.Start("kill", "-KILL " + pid).WaitForExit(); // an OnStop that left its socket loop spinning
                 }
             };
 
