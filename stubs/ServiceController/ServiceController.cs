@@ -1,7 +1,8 @@
 // Stand-in for the Windows service manager behind System.ServiceProcess.ServiceController, which throws
 // NotImplementedException on Mono (non-Windows builds only). A service is <name>.exe in the working directory
 // (the install folder); Start runs it under mono-service with the lock file <name>.lock there (nothing to do
-// when it already runs), Stop sends SIGTERM to the pid in the lock file, Status reads it.
+// when it already runs), Stop sends SIGTERM to the pid in the lock file, Status reads it. Once the service has stopped
+// (its lock file is gone), a host process of that pid that did not exit (Mono's shutdown can hang after OnStop) is killed.
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -32,6 +33,10 @@ namespace System.ServiceProcess
                 if (File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out pid) && Alive(pid))
                 {
                     return ServiceControllerStatus.Running;
+                }
+                if (Alive(stoppedPid))
+                {
+                    Run("kill", "-KILL " + stoppedPid);
                 }
                 return Alive(stoppedPid) ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped;
             }

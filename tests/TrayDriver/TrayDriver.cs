@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -31,7 +32,7 @@ namespace GuardianTests
             var form = new FormMain(new[] { "updatecomplete" });
             Field<ToolStripMenuItem>(form, args[1]).PerformClick();
             Console.WriteLine(form.checkTimeGap);
-            Environment.Exit(0);
+            Exit();
         }
 
         static void RunMFAForm(string[] args)
@@ -48,7 +49,7 @@ namespace GuardianTests
             };
             boxes.Start();
             var deadline = new Timer { Interval = 90000 };
-            deadline.Tick += (sender, e) => Environment.Exit(1); // a window that never closes
+            deadline.Tick += (sender, e) => Exit(); // a window that never closes
             deadline.Start();
             var clicks = new Queue<string>(args.Skip(3));
             Form form;
@@ -79,7 +80,13 @@ namespace GuardianTests
             {
                 Application.Run(form);
             }
-            Environment.Exit(0);
+            Exit();
+        }
+
+        // Ends this process by its pid once it has printed: Environment.Exit can hang in Mono while a thread-pool worker is busy.
+        static void Exit()
+        {
+            Process.GetCurrentProcess().Kill();
         }
 
         static T Field<T>(object owner, string name)
