@@ -103,6 +103,13 @@ namespace GuardianTests
     {
         private static int nextPort = 20000 + new Random().Next(20000);
 
+        // The service's socket loop holds a pool thread, as in its own process; here the test and the phone wait beside it, and Mono's pool
+        // (at first one thread a core) adds threads only every few hundred ms: on two cores the websocket's callbacks came too late.
+        static TestLocalServer()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public JObject Config { get; private set; }
 
         public static JObject WriteConfig(string dir, string guardianHost = null)
