@@ -90,6 +90,10 @@ namespace GuardianTests
 
             Assert.Equal("QR socket not set to an instance of an object", crash["msg"].ToString());
             Assert.Equal("2026-12-10 10:00:01.0001|ERROR|4|Server -    at Server.AddUser(JObject data)\n   at Server.Bind()\n\n", crash["stackTrace"].ToString());
+
+            WriteFile("Logs/MFAUtils/GuardianMFA.2026-12-11.log", "2026-12-11 10:00:00.0000|INFO|1|QRCodeForm - started\n2026-12-11 10:00:01.0000|ERROR|1|QRCodeForm - only error");
+            crash = InternalUtils.GetLastMessageInJObj(WindowsLogonComponent.MFAUtils); // a single error entry, on the last line
+            Assert.Equal("only error|2026-12-11 10:00:01.0000|ERROR|1|QRCodeForm - only error\n", crash["msg"] + "|" + crash["stackTrace"]);
         }
 
         [Fact]

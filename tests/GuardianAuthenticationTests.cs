@@ -160,10 +160,15 @@ namespace GuardianTests
             Start();
             try
             {
-                foreach (var answer in new[] { "AUTHCOMPLETED", "AUTHCANCELED" })
+                foreach (var answer in new[] { "AUTHCOMPLETED", "AUTHCANCELED", null })
                 {
                     var qr = Ask(new JObject { ["path"] = "/QRGenerate" })["data"]["data"];
                     Assert.StartsWith("guardian://", qr["qrUrl"].ToString());
+                    if (answer == null)
+                    {
+                        Assert.Equal((int)ErrorCode.AUTH_TIMEOUT, (int)Ask(new JObject { ["path"] = "/QRAuth", ["qrId"] = qr["qrId"] })["rcod"]); // never scanned
+                        continue;
+                    }
                     var channelKey = guardian.Request("POST", "/phone/scan?qrId=" + qr["qrId"] + "&userKey=alice@example.com");
                     Phone(answer, channelKey);
                     var auth = Ask(new JObject { ["path"] = "/QRAuth", ["qrId"] = qr["qrId"] });

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MFAUtils;
 using MFAUtils.Resources;
@@ -61,6 +62,12 @@ namespace GuardianTests
                 window.WaitForExit();
                 var mfa = service.Ask("{\"path\":\"/getMFAResultN\",\"domain\":\"PC1\",\"userId\":\"bob\"}");
                 Assert.Equal("200|tokB|bob@example.com", mfa["rcod"] + "|" + mfa["data"]["token"] + "|" + mfa["data"]["userKey"]);
+
+                window = StartWindow(service.Config, "provider"); // canceled on the phone: the box names the Guardian code
+                channelKey = guardian.Request("POST", "/phone/scan?qrId=" + Shown(window).Split(' ')[1] + "&userKey=bob@example.com");
+                guardian.Request("POST", "/phone/answer?channelKey=" + channelKey + "&status=AUTHCANCELED");
+                Assert.Equal("box " + EN.ErrorFailed + "|" + EN.DefaultFailedWithMessage.Replace("{%ecod}", "2001").Replace('\n', ' '), Shown(window));
+                window.WaitForExit();
             }
             finally
             {
@@ -133,6 +140,26 @@ namespace GuardianTests
                     Assert.Equal(box.Concat(new[] { "closed " }), shown);
                 }
                 Assert.Null(guardian.Request("POST", "/phone/answer?userKey=carol2@example.com&status=AUTHCOMPLETED")); // Cancel deleted it
+            }
+            finally
+            {
+                service.StopService();
+            }
+        }
+
+        [Fact]
+        public void AGuardianIdLoginThatTimesOutAfterAnApprovedOneAnswersOnlyTheTimeout()
+        {
+            var service = TestLocalServer.Start(Dir, guardian.Address);
+            try
+            {
+                GServer.SetConfig(service.Config);
+                var server = GServer.GetInstance();
+                var answered = false; // once the request has reached the Guardian server
+                var phone = Task.Run(() => WaitFor(() => answered = answered || guardian.Request("POST", "/phone/answer?userKey=dave@example.com&status=AUTHCOMPLETED") != null));
+                Assert.Equal("0", server.AuthUsingGuardianID("dave@example.com")["rtCode"].ToString());
+                phone.Wait();
+                Assert.Equal("{\"status\":\"TIMEOUT\"}", server.AuthUsingGuardianID("dave@example.com").ToString(Newtonsoft.Json.Formatting.None)); // 30 s unanswered
             }
             finally
             {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using GuardianLocalServerSrvc;
+using GuardianLocalServerSrvc.Utils;
 using GuardianUpdateChecker;
 using NetMQ;
 using NetMQ.Sockets;
@@ -56,7 +57,7 @@ namespace GuardianTests
                 Assert.Equal("alice|tok2|Alice@Example.com", byId[0]["UserID"] + "|" + byId[0]["Token"] + "|" + byId[0]["GuardianID"]);
                 Assert.Single(byId);
                 Assert.Equal(3, Ask("{\"path\":\"/usersAll\"}")["data"]["users"].Count());
-                Assert.Equal(3, Ask("{\"path\":\"/guardianId\"}")["data"]["guardianId"].Count());
+                Assert.Equal(2, Ask("{\"path\":\"/guardianId\"}")["data"]["guardianId"].Count());
 
                 Assert.Equal((int)ErrorCode.InvalidRequestData, (int)Ask(User("carol", "x@example.com", path: "/delUser"))["rcod"]);
                 Assert.Equal(0, (int)Ask(User("alice", "Alice@Example.com", path: "/delUser"))["rcod"]);
@@ -112,6 +113,7 @@ namespace GuardianTests
                         {
                             Assert.Equal(0, (int)reply["rcod"]);
                             Assert.False(wasTold);
+                            Assert.Equal("alice name", Ask("{\"path\":\"/usersAll\"}")["data"]["users"][0]["DisplayName"].ToString());
                             continue;
                         }
                         Assert.Equal((int)ErrorCode.InvalidRequestData, (int)reply["rcod"]);
@@ -136,6 +138,7 @@ namespace GuardianTests
             {
                 Ask(User("alice", "Alice@Example.com", "tokA"));
                 Ask(User("alice", "second@example.com", "tokA"));
+                Ask(User("bob", "bob@example.com", "tokB"));
 
                 var list = Ask("{\"path\":\"/reqAndAuthN\",\"domain\":\"PC1\",\"userId\":\"alice\"}");
                 Assert.Equal(0, (int)list["rcod"]);
@@ -145,6 +148,7 @@ namespace GuardianTests
 
                 var result = new JObject { ["rtCode"] = 0, ["userKey"] = "second@example.com" };
                 Assert.Equal(0, (int)Ask(new JObject { ["path"] = "/reportMFAResult", ["data"] = result.ToString() }.ToString())["rcod"]);
+                Assert.Equal((int)ErrorCode.AUTH_CANCELED, (int)Ask("{\"path\":\"/getMFAResultN\",\"domain\":\"PC1\",\"userId\":\"bob\"}")["rcod"]); // not bob's
                 var mfa = Ask("{\"path\":\"/getMFAResultN\",\"domain\":\"PC1\",\"userId\":\"alice\"}");
                 Assert.Equal((int)ErrorCode.AUTH_SUCCESS, (int)mfa["rcod"]);
                 Assert.Equal("tokA|second@example.com", mfa["data"]["token"] + "|" + mfa["data"]["userKey"]);
@@ -169,6 +173,7 @@ namespace GuardianTests
                 Assert.Equal((int)ErrorCode.InvalidRequestData, (int)Ask("{\"path\":\"/nope\"}")["rcod"]);
                 Assert.Equal((int)ErrorCode.InvalidRequestData, (int)Ask("not json")["rcod"]);
                 Assert.Equal((int)ErrorCode.InternalServerError, (int)Ask("{\"path\":\"/addUser\"}")["rcod"]);
+                LoggingUtils.DebugLogOnly("REQ => [[{\"path\":\"/usersAll\"},{\"path\":\"/users\"}]]", LoggingUtils.LogLevel.DEBUG); // logged as it is
                 Assert.Equal(0, (int)Ask("{\"path\":\"/usersAll\"}")["rcod"]);
             }
             finally

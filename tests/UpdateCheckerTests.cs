@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using updatechecker::GuardianUpdateChecker;
 using Newtonsoft.Json.Linq;
@@ -247,6 +248,17 @@ namespace GuardianTests
                 OutsideTheTestContext(() => answers.Add((bool)needUpdate.Invoke(form, null)));
             }
             Assert.Equal(new[] { false, true, false }, answers);
+        }
+
+        [Fact]
+        public void ASnoozeCancelsTheUpdatePopUpItsWaitingFor()
+        {
+            var showUpdate = typeof(FormMain).GetMethod("ShowUpdateRoutine", BindingFlags.Instance | BindingFlags.NonPublic);
+            var snooze = new CancellationTokenSource();
+            Task popUp = null;
+            OutsideTheTestContext(() => popUp = (Task)showUpdate.Invoke(form, new object[] { 5000, snooze.Token }));
+            snooze.Cancel(); // as RestartAllCToken cancels ctsShow
+            Assert.Throws<AggregateException>(() => popUp.Wait(2000));
         }
 
         [Fact]

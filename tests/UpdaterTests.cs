@@ -119,6 +119,7 @@ namespace GuardianTests
                 {
                     Assert.Equal(Dir + "|1.0.0.0", key.GetValue("InstallLocation") + "|" + key.GetValue("Version"));
                 }
+                Assert.Null(RegistryUtils.CheckRegValue(RegistryType.LocalMachine, @"SOFTWARE\Guardian\NoSuchProduct", "Version"));
             }
             finally
             {
@@ -128,6 +129,16 @@ namespace GuardianTests
 
             server.DeleteTempUpdateFolder(); // GuardianUpdater.exe clean
             Assert.False(Directory.Exists(GServerIIS.TempUpdateFolder));
+        }
+
+        [Fact]
+        public void UpdateShowsTheWindowOnceWhenANewerVersionIsOffered()
+        {
+            Install();
+            updateServer.Offer("9.0.0.0");
+            var driver = Process.Start(new ProcessStartInfo("mono", "TrayDriver.exe config.json updater update") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Equal("window\ndone", driver.StandardOutput.ReadToEnd().Trim());
+            driver.WaitForExit();
         }
 
         [Fact]

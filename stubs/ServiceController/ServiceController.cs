@@ -12,7 +12,7 @@ namespace System.ServiceProcess
 {
     public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, Paused = 7 }
 
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         public ServiceController(string name)
         {

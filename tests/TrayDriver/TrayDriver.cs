@@ -18,6 +18,8 @@ namespace GuardianTests
     // whose one UI thread gets the window's await continuations (Mono posts them to the first UI thread of a process) and from a folder that holds
     // the QR logo (Application.StartupPath). Chooses the Guardian ID at <index>, clicks the buttons 2 s apart, closes the boxes that open,
     // and prints what it shows: "qr <qrId> <decoded QR code>", "ids <id,id>", "box <title>|<text on one line>", "closed <countdown>".
+    // TrayDriver.exe <config.json> updater [argument]: runs GuardianUpdater's Main from the working directory's copy of this driver, closes each
+    // updater window that opens and prints "window" for it, then "done".
     static class TrayDriver
     {
         static void Main(string[] args)
@@ -26,6 +28,23 @@ namespace GuardianTests
             {
                 RunMFAForm(args);
                 return;
+            }
+            if (args[1] == "updater")
+            {
+                var windows = new Timer { Interval = 500 };
+                windows.Tick += (sender, e) =>
+                {
+                    foreach (var window in Application.OpenForms.OfType<GuardianUpdater.FrmCheck>().Where(f => f.Visible).ToList())
+                    {
+                        Console.WriteLine("window");
+                        window.Close();
+                    }
+                };
+                windows.Start();
+                typeof(GuardianUpdater.FrmCheck).Assembly.GetType("GuardianUpdater.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { args.Skip(2).ToArray() });
+                Console.WriteLine("done");
+                Exit();
             }
             typeof(FormMain).Assembly.GetType("GuardianUpdateChecker.GServer").GetMethod("SetConfig", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, new object[] { JObject.Parse(File.ReadAllText(args[0])) });

@@ -112,6 +112,7 @@ namespace GuardianLocalServerSrvc
             ConfigServer();
             try
             {
+                socket.Dispose();
                 socket = new ResponseSocket();
                 socket.Bind(localServerAddress);
 
@@ -232,6 +233,11 @@ namespace GuardianLocalServerSrvc
                 throw;
             }
 
+            if (!globalMFAResult.HasValues)
+            {
+                return new BaseResult { rcod = ErrorCode.AUTH_TIMEOUT, data = null };
+            }
+
             switch (int.Parse(globalMFAResult["rtCode"].ToString()))
             {
                 case 0:
@@ -331,7 +337,7 @@ namespace GuardianLocalServerSrvc
 
             try
             {
-                if (globalMFAResult.Count > 0)
+                if (globalMFAResult.Count > 0 && UserUtilN.GetGuardianAccRow(domain, userId, globalMFAResult["userKey"].ToString()) != null)
                 {
                     TB_AccountRow result = UserUtilN.GetAccountRow(domain, userId);
                     data["token"] = result.Token;
@@ -390,6 +396,10 @@ namespace GuardianLocalServerSrvc
             string domain = req["domain"].ToString();
             string userId = req["userId"].ToString();
             JArray idList = UserUtilN.GetRelevantGuardianID(domain, userId);
+            if (idList.Count == 0)
+            {
+                return new BaseResult { rcod = ErrorCode.InvalidRequestData, data = null };
+            }
 
             //one item = success, else = need popup use selection
             if (idList.Count < 2)

@@ -51,7 +51,7 @@ namespace GuardianUpdateChecker
             }
             catch (Exception e)
             {
-                log.Error("error on binding GuardianUpdateChecker :", e.Message);
+                log.Error("error on binding GuardianUpdateChecker :" + e.Message);
                 log.Error(e.StackTrace);
                 throw;
             }

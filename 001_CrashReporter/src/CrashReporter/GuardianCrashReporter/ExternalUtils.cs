@@ -55,7 +55,7 @@ namespace CrashReporter
                     var reader = new StreamReader(fs);
                     string txtLog = reader.ReadToEnd();
 
-                    logArr[i] = ErrorAttachmentLog.AttachmentWithBinary(Encoding.ASCII.GetBytes(txtLog), _fileNames[i].ToString(), "plain/text");
+                    logArr[i] = ErrorAttachmentLog.AttachmentWithBinary(Encoding.UTF8.GetBytes(txtLog), _fileNames[i].ToString(), "text/plain");
 
                     reader.Close();
                     fs.Close();

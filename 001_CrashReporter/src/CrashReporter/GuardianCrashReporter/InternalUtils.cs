@@ -167,7 +167,7 @@ namespace CrashReporter
 
 
 
-                    int i = -1;
+                    int i = logLines.Length;
                     for (int j = logLines.Length - 1; !logLines[j].Contains("ERROR"); j--)
                     {
                         stTrace = logLines[j] + '\n' + stTrace;
@@ -175,7 +175,10 @@ namespace CrashReporter
                     }
                     i--;
                     stTrace = logLines[i] + '\n' + stTrace;
-                    i--;
+                    if (i > 0 && Array.FindLastIndex(logLines, i - 1, line => line.Contains("ERROR")) >= 0)
+                    {
+                        i--; // else a single error entry: its own line holds the message
+                    }
 
                     for (int k = i; !logLines[k].Contains("ERROR"); k--)
                     {

@@ -56,13 +56,10 @@ namespace GuardianUpdateChecker
             server.Bind();
             this.SyncLanguage(newLanguage.Name);
 
-            if (args.Length != 0)
+            if (args.Length != 0 && args[0].ToLower() == "updatecomplete")
             {
-                if (args[0].ToLower() == "updatecomplete")
-                {
-                    this.justShowingUpdate = true;
-                    this.PushUpdateCompleteNotification();
-                }
+                this.justShowingUpdate = true;
+                this.PushUpdateCompleteNotification();
             }
             else
             {
@@ -173,7 +170,7 @@ namespace GuardianUpdateChecker
         {
             if (justShowingUpdate)
             {
-                TurnOffJustShowingUpdate();
+                return; // started once the update-complete notification is over
             }
 
             log.Debug("Run CheckPwd Async Resp");
@@ -224,7 +221,7 @@ namespace GuardianUpdateChecker
                     throw;
                 }
                 ct.ThrowIfCancellationRequested();
-                await Task.Delay(1000);
+                await Task.Delay(1000, ct);
             }
         }
 
@@ -232,7 +229,7 @@ namespace GuardianUpdateChecker
         {
             if (justShowingUpdate)
             {
-                TurnOffJustShowingUpdate();
+                return; // started once the update-complete notification is over
             }
 
             ctsPwd = new CancellationTokenSource();
@@ -283,7 +280,7 @@ namespace GuardianUpdateChecker
                     throw;
                 }
                 ct.ThrowIfCancellationRequested();
-                await Task.Delay(this.checkTimeGap);
+                await Task.Delay(this.checkTimeGap, ct);
             }
         }
 
@@ -291,7 +288,7 @@ namespace GuardianUpdateChecker
         {
             if (justShowingUpdate)
             {
-                TurnOffJustShowingUpdate();
+                return; // started once the update-complete notification is over
             }
 
             ctsCrashReport = new CancellationTokenSource();
@@ -329,7 +326,7 @@ namespace GuardianUpdateChecker
                 }
 
                 ct.ThrowIfCancellationRequested();
-                await Task.Delay(this.checkTimeGap);
+                await Task.Delay(this.checkTimeGap, ct);
             }
         }
 
@@ -338,7 +335,7 @@ namespace GuardianUpdateChecker
         {
             if (justShowingUpdate)
             {
-                TurnOffJustShowingUpdate();
+                return; // started once the update-complete notification is over
             }
 
             ctsHealth = new CancellationTokenSource();
@@ -376,7 +373,7 @@ namespace GuardianUpdateChecker
                 }
 
                 ct.ThrowIfCancellationRequested();
-                await Task.Delay(this.checkTimeGap);
+                await Task.Delay(this.checkTimeGap, ct);
             }
         }
 
@@ -472,7 +469,7 @@ namespace GuardianUpdateChecker
         async private Task ShowUpdateRoutine(int waitTime, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
-            await Task.Delay(waitTime);
+            await Task.Delay(waitTime, ct);
             ShowUpdateNotification();
 
         }
@@ -495,7 +492,7 @@ namespace GuardianUpdateChecker
         {
             if (justShowingUpdate)
             {
-                TurnOffJustShowingUpdate();
+                return; // started once the update-complete notification is over
             }
 
             ctsUpdate = new CancellationTokenSource();
@@ -515,7 +512,7 @@ namespace GuardianUpdateChecker
                 }
 
                 ct.ThrowIfCancellationRequested();
-                await Task.Delay(this.checkTimeGap);
+                await Task.Delay(this.checkTimeGap, ct);
             }
         }
         #endregion

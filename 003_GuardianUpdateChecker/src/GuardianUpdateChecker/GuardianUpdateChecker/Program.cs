@@ -51,6 +51,9 @@ namespace GuardianUpdateChecker
                 case "INFO":
                     config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget, "*");
                     break;
+                case "WARN":
+                    config.AddRule(LogLevel.Warn, LogLevel.Fatal, fileTarget, "*");
+                    break;
                 case "ERROR":
                     config.AddRule(LogLevel.Error, LogLevel.Fatal, fileTarget, "*");
                     break;

@@ -54,6 +54,9 @@ namespace GuardianUpdater
                 case "INFO":
                     config.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget, "*");
                     break;
+                case "WARN":
+                    config.AddRule(LogLevel.Warn, LogLevel.Fatal, fileTarget, "*");
+                    break;
                 case "ERROR":
                     config.AddRule(LogLevel.Error, LogLevel.Fatal, fileTarget, "*");
                     break;
@@ -76,6 +79,7 @@ namespace GuardianUpdater
                         if (NeedUpdate())
                         {
                             Application.Run(new FrmCheck());
+                            return;
                         }
                         else
                         {
@@ -168,6 +172,10 @@ namespace GuardianUpdater
                 logger.Error(e.Message);
                 logger.Error(e.StackTrace);
                 throw;
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
     }

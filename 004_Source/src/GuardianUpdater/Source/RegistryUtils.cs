@@ -46,7 +46,10 @@ namespace GuardianUpdater
             var logger = LogManager.GetCurrentClassLogger();
             try
             {
-                return GetRootRegistry(rType).OpenSubKey(location).GetValue(valueName);
+                using (RegistryKey key = GetRootRegistry(rType).OpenSubKey(location))
+                {
+                    return key?.GetValue(valueName);
+                }
             } catch (Exception e)
             {
                 logger.Error(e.Message);
@@ -60,7 +63,10 @@ namespace GuardianUpdater
             var logger = LogManager.GetCurrentClassLogger();
             try
             {
-                GetRootRegistry(rType).OpenSubKey(location, true).SetValue(valueAttribute, val, rKind);
+                using (RegistryKey key = GetRootRegistry(rType).OpenSubKey(location, true))
+                {
+                    key.SetValue(valueAttribute, val, rKind);
+                }
                 return true;
             }
             catch (Exception e)
@@ -76,7 +82,10 @@ namespace GuardianUpdater
             var logger = LogManager.GetCurrentClassLogger();
             try
             {
-                GetRootRegistry(rType).OpenSubKey(location, true).DeleteValue(valueAttribute);
+                using (RegistryKey key = GetRootRegistry(rType).OpenSubKey(location, true))
+                {
+                    key.DeleteValue(valueAttribute);
+                }
                 return true;
             }
             catch (Exception e)

@@ -33,6 +33,10 @@ namespace GuardianUpdater
                 logger.Error(e.StackTrace);
                 throw;
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
         public static void StartService(string serviceName, int timeoutMilliseconds)
@@ -51,6 +55,10 @@ namespace GuardianUpdater
                 logger.Error(e.Message);
                 logger.Error(e.StackTrace);
                 throw;
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
 
@@ -71,6 +79,10 @@ namespace GuardianUpdater
                 logger.Error(e.StackTrace);
                 throw;
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
         
@@ -86,6 +98,7 @@ namespace GuardianUpdater
             cmdProcess.StartInfo = cmdStartInfo;
             cmdProcess.Start();
             cmdProcess.WaitForExit();
+            cmdProcess.Dispose();
         }
 
         public static bool DoesServiceExist(string serviceName)
@@ -95,21 +108,23 @@ namespace GuardianUpdater
 
         internal static ServiceStatus CheckServiceStatus(string serviceName)
         {
-            ServiceController service = new ServiceController(serviceName);
-            switch (service.Status)
+            using (ServiceController service = new ServiceController(serviceName))
             {
-                case ServiceControllerStatus.Running:
-                    return ServiceStatus.Running;
-                case ServiceControllerStatus.Stopped:
-                    return ServiceStatus.Stopped;
-                case ServiceControllerStatus.Paused:
-                    return ServiceStatus.Paused;
-                case ServiceControllerStatus.StopPending:
-                    return ServiceStatus.StopPending;
-                case ServiceControllerStatus.StartPending:
-                    return ServiceStatus.StartPending;
-                default:
-                    return ServiceStatus.StatusChanging;
+                switch (service.Status)
+                {
+                    case ServiceControllerStatus.Running:
+                        return ServiceStatus.Running;
+                    case ServiceControllerStatus.Stopped:
+                        return ServiceStatus.Stopped;
+                    case ServiceControllerStatus.Paused:
+                        return ServiceStatus.Paused;
+                    case ServiceControllerStatus.StopPending:
+                        return ServiceStatus.StopPending;
+                    case ServiceControllerStatus.StartPending:
+                        return ServiceStatus.StartPending;
+                    default:
+                        return ServiceStatus.StatusChanging;
+                }
             }
         }
 

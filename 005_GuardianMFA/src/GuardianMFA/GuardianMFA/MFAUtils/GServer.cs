@@ -55,6 +55,7 @@ namespace MFAUtils
 
         public static GServer GetInstance()
         {
+            socket?.Dispose();
             socket = new RequestSocket(guardianLocalServerAddr);
             log.Info("QRCode Generator is Connected to :" + guardianLocalServerAddr);
 
@@ -261,6 +262,7 @@ namespace MFAUtils
 
         public JObject AuthUsingGuardianID(string userKey)
         {
+            globalMFAResult = new JObject();
             JObject postData = new JObject();
             postData["clientKey"] = clientKey;
             postData["userKey"] = userKey.Trim();
@@ -328,8 +330,8 @@ namespace MFAUtils
             }
             else
             {
-                globalMFAResult["status"] = "RTCODE";
                 globalMFAResult = postResult;
+                globalMFAResult["status"] = "RTCODE";
             }
 
             return globalMFAResult;

@@ -137,9 +137,11 @@ namespace MFAUtils
             this.DrawToBitmap(myBitmap, new Rectangle(0, 0, this.Width, this.Height));
 
             Bitmap b = new Bitmap(myBitmap);
+            myBitmap.Dispose();
 
             myBitmap = b.Clone(new Rectangle(C.Location.X + borderWidth, C.Location.Y + borderHeight, C.Width, C.Height),
-                                myBitmap.PixelFormat);
+                                b.PixelFormat);
+            b.Dispose();
 
             C.BackgroundImage = myBitmap;
             C.ForeColor = Color.White;

@@ -56,6 +56,10 @@ namespace MFAUtils
                         config.AddRule(LogLevel.Info, LogLevel.Fatal, logfile);
                         break;
 
+                    case "WARN":
+                        config.AddRule(LogLevel.Warn, LogLevel.Fatal, logfile);
+                        break;
+
                     case "ERROR":
                         config.AddRule(LogLevel.Error, LogLevel.Fatal, logfile);
                         break;
@@ -82,7 +86,8 @@ namespace MFAUtils
                 Application.AddMessageFilter(new TestMessageFilter());
                 if (args.Length < 1)
                 {
-                    Application.Run(new QRCodeForm(args));
+                    m_QRCodeForm = new QRCodeForm(args);
+                    Application.Run(m_QRCodeForm);
                 }
                 else
                 {

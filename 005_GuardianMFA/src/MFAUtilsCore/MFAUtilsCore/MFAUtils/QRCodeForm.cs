@@ -142,7 +142,7 @@ namespace MFAUtils
 
 
 
-                    if (authResData.ToString() != "")
+                    if (!authResData.HasValues)
                     {
                         if(languageSelected == "KOREAN")
                         {
@@ -160,13 +160,13 @@ namespace MFAUtils
                         if (languageSelected == "KOREAN")
                         {
                             msg = KR.DefaultFailedWithMessage;
-                            msg = msg.Replace("{%ecod}", authResData["data"]["rtCode"].ToString());
+                            msg = msg.Replace("{%ecod}", authResData["rtCode"].ToString());
                             title = KR.ErrorFailed;
                         }
                         else
                         {
                             msg = EN.DefaultFailedWithMessage;
-                            msg = msg.Replace("{%ecod}", authResData["data"]["rtCode"].ToString());
+                            msg = msg.Replace("{%ecod}", authResData["rtCode"].ToString());
                             title = EN.ErrorFailed;
                         }
                     }
@@ -303,6 +303,9 @@ namespace MFAUtils
             g.DrawImage(bitmap, new Point((qrCode.Width - bitmap.Width) / 2, (qrCode.Height - bitmap.Height) / 2));
 
             QRCodeBoxOuter.Image = new Bitmap(qrCode); // an opaque copy: Mono shows the renderer's 24-bit bitmap as transparent
+            g.Dispose();
+            bitmap.Dispose();
+            qrCode.Dispose();
         }
 
         private void CancelQR_Click(object sender, EventArgs e)
@@ -370,6 +373,8 @@ namespace MFAUtils
             var b2 = new Bitmap(b);
             var b3 = b2.Clone(new Rectangle(C.Location.X + l, C.Location.Y + t, C.Width, C.Height),
                               b2.PixelFormat);
+            b.Dispose();
+            b2.Dispose();
             C.BackgroundImage = b3;
             C.ForeColor = Color.White;
             C.Visible = true;

@@ -82,6 +82,7 @@ namespace GuardianLocalServerSrvc
                 case "TRACE": logConfig.AddRule(LogLevel.Trace, LogLevel.Fatal, fileTarget); break;
                 case "DEBUG": logConfig.AddRule(LogLevel.Debug, LogLevel.Fatal, fileTarget); break;
                 case "INFO": logConfig.AddRule(LogLevel.Info, LogLevel.Fatal, fileTarget); break;
+                case "WARN": logConfig.AddRule(LogLevel.Warn, LogLevel.Fatal, fileTarget); break;
                 case "ERROR": logConfig.AddRule(LogLevel.Error, LogLevel.Fatal, fileTarget); break;
                 default: logConfig.AddRule(LogLevel.Fatal, LogLevel.Fatal, fileTarget); break;
             }

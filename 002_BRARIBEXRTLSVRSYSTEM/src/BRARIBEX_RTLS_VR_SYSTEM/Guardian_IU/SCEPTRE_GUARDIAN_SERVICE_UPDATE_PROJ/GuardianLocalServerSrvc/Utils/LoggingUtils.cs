@@ -28,7 +28,15 @@ namespace GuardianLocalServerSrvc.Utils
                 int startIndexJsonContent = message.IndexOf("{");
                 int endIndexJsonContent = message.LastIndexOf("}");
                 string jsonMsg = message.Substring(startIndexJsonContent, endIndexJsonContent - startIndexJsonContent + 1);
-                JObject contentJson = JObject.Parse(jsonMsg);
+                JObject contentJson = new JObject();
+                try
+                {
+                    contentJson = JObject.Parse(jsonMsg);
+                }
+                catch (JsonReaderException)
+                {
+                    // not one JSON object: nothing to mask
+                }
                 if (contentJson.ContainsKey("data") && !contentJson.ContainsKey("path"))
                 {
                     if (contentJson["data"].HasValues)

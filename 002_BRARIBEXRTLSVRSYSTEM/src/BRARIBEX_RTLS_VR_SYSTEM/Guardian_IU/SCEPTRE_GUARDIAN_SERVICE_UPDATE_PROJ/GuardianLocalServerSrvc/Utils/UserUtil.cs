@@ -238,15 +238,14 @@ namespace GuardianLocalServerSrvc.Utils
 
         public static JObject GetGuardianIDList(JObject req)
         {
-            var guardianAccList = ds.TB_GuardianAcc.Select();
+            var guardianAccList = ds.TB_GuardianId.Select();
             JArray guardianId = new JArray();
 
             foreach (var acc in guardianAccList)
             {
-                var accSchema = ds.TB_GuardianId.FindByGuardianID(acc["FK_GuardianID"].ToString().ToUpper());
                 JObject g = new JObject()
                 {
-                    ["GuardianID"] = accSchema["WrittenGuardianID"].ToString()
+                    ["GuardianID"] = acc["WrittenGuardianID"].ToString()
                 };
                 guardianId.Add(g);
             }
@@ -367,7 +366,7 @@ namespace GuardianLocalServerSrvc.Utils
                 {
                     guardianAccount.Domain = domain;
                     guardianAccount.UserID = userId;
-                    guardianAccount.DisplayName = displayName;
+                    displayName = guardianAccount.DisplayName;
                     guardianAccount.Token = token;
                     AES256.EncryptDataSetNN(ds, dSPath);
                     DebugOnBoth("User Force updated", LogLevel.INFO);
