@@ -105,7 +105,7 @@ namespace GuardianTests
             }
             WriteFile("Logs/Updater/GuardianUpdater.2026-12-05.log", "");
 
-            var files = InternalUtils.GetAllNLogFolderName(2).Select(f => Path.GetFileName(f.ToString())).OrderBy(f => f);
+            var files = InternalUtils.GetAllNLogFileNameDesc(2).Select(f => Path.GetFileName(f.ToString())).OrderBy(f => f);
 
             Assert.Equal(new[] { "GuardianLocalServer.2026-12-09.log", "GuardianLocalServer.2026-12-10.log", "GuardianUpdater.2026-12-05.log" }, files);
         }

@@ -32,16 +32,16 @@ namespace CrashReporter
                 var _crashLog = InternalUtils.GetLastMessageInJObj(wlc);
 
                 var _exceptionMsg = _crashLog["msg"];
-                var _excepttionStackTrace = _crashLog["stackTrace"];
+                var _exceptionStackTrace = _crashLog["stackTrace"];
 
                 Exception _sendingException = new Exception(_exceptionMsg.ToString());
 
                 JArray _fileNames = new JArray();
-                var _filePath = InternalUtils.GetAllNLogFolderName(2);  //get log from all folders
+                var _filePaths = InternalUtils.GetAllNLogFileNameDesc(2);  //get log from all folders
 
-                foreach (var fileName in _filePath)
+                foreach (var fileName in _filePaths)
                 {
-                    var filePath = (((JToken)fileName).ToString()).Split('\\'); // get each file path
+                    var filePath = fileName.ToString().Split('\\'); // get each file path
                     _fileNames.Add(filePath[filePath.Length - 1]); // remove path only leave the file name
                 }
 
@@ -50,7 +50,7 @@ namespace CrashReporter
 
                 for (int i = 0; i < _fileNames.Count; i++)
                 {
-                    var fs = new FileStream(_filePath[i].ToString(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);                    
+                    var fs = new FileStream(_filePaths[i].ToString(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);                    
 
                     var reader = new StreamReader(fs);
                     string txtLog = reader.ReadToEnd();
@@ -65,7 +65,7 @@ namespace CrashReporter
                 //add other attachment
                 logArr[_fileNames.Count] = ErrorAttachmentLog.AttachmentWithText(emailReceiver, "UserInfo.txt");
                 logArr[_fileNames.Count+1] = ErrorAttachmentLog.AttachmentWithText(userDesc, "UserDesc.txt");
-                logArr[_fileNames.Count + 2] = ErrorAttachmentLog.AttachmentWithText(_excepttionStackTrace.ToString(), "StackTrace.txt");
+                logArr[_fileNames.Count + 2] = ErrorAttachmentLog.AttachmentWithText(_exceptionStackTrace.ToString(), "StackTrace.txt");
 
 
                 Crashes.TrackError(_sendingException, null, logArr);

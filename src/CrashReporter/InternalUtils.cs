@@ -67,7 +67,7 @@ namespace CrashReporter
 
         public static string instLocation = GetExePathFromAssembly();
 
-        public static JArray GetAllNLogFolderName(int nNumber)
+        public static JArray GetAllNLogFileNameDesc(int nNumber)
         {
             JArray logPath = new JArray();
 
@@ -192,7 +192,7 @@ namespace CrashReporter
                         exMsg = logLines[i];
                     }
                     var temp = exMsg.Split('-');
-                    exMsg = temp[temp.Length - 1].ToString().Trim();
+                    exMsg = temp[temp.Length - 1].Trim();
                 }
                 else if (wlc == WindowsLogonComponent.Provider)
                 {

@@ -18,13 +18,13 @@ namespace CrashReporter
 
         private int currTimer = 0;
 
-        public MainForm(string whoIsbroken)
+        public MainForm(string whoIsBroken)
         {
             InitializeComponent();
 
-            SyncLanguage(whoIsbroken);
+            SyncLanguage(whoIsBroken);
 
-            switch (whoIsbroken.ToUpper())
+            switch (whoIsBroken.ToUpper())
             {
                 case "PROVIDER": wlc = WindowsLogonComponent.Provider;
                     break;
@@ -104,9 +104,9 @@ namespace CrashReporter
                                   
             if(hasConnection)
             {
-                var _currCode = ExternalUtils.GetCurrentPublicIPAddr();
-                var _la = ExternalUtils.GetCurrentCountryCode(_currCode);
-                Microsoft.AppCenter.AppCenter.SetCountryCode(_la);
+                var _publicIPAddr = ExternalUtils.GetCurrentPublicIPAddr();
+                var _countryCode = ExternalUtils.GetCurrentCountryCode(_publicIPAddr);
+                Microsoft.AppCenter.AppCenter.SetCountryCode(_countryCode);
             }
             else
             {
