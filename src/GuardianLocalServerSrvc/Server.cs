@@ -26,7 +26,7 @@ namespace GuardianLocalServerSrvc
         private static string updaterRespSocketAddr;
         private static RequestSocket reqSocket;
 
-        private static string guardianWbscoket;
+        private static string guardianWebsocket;
         private static string localServerAddress;
 
         private static JObject globalMFAResult = new JObject();
@@ -74,15 +74,15 @@ namespace GuardianLocalServerSrvc
 
             if (guardianHost.Contains("https"))
             {
-                guardianWbscoket = guardianHost.Replace("https", "wss");
+                guardianWebsocket = guardianHost.Replace("https", "wss");
             }
             else if (guardianHost.Contains("http"))
             {
-                guardianWbscoket = guardianHost.Replace("http", "ws");
+                guardianWebsocket = guardianHost.Replace("http", "ws");
             }
             else
             {
-                guardianWbscoket = "ws://" + guardianHost;
+                guardianWebsocket = "ws://" + guardianHost;
             }
 
             UserUtilN.InitAndSyncDB(dSPath);
@@ -176,12 +176,12 @@ namespace GuardianLocalServerSrvc
             globalMFAResult = new JObject();
             string path = "?qrId=";
             path += WebUtility.UrlEncode(req["qrId"].ToString());
-            string raw_ws = guardianWbscoket + "/ws/v3/app/qr/websocket";
-            raw_ws += path;
+            string wsUrl = guardianWebsocket + "/ws/v3/app/qr/websocket";
+            wsUrl += path;
 
             try
             {
-                var stomp = WebsocketUtils.StompWS(raw_ws, qrCodeTimeOut);
+                var stomp = WebsocketUtils.StompWS(wsUrl, qrCodeTimeOut);
 
                 if (stomp.HasValues && stomp.ContainsKey("userKey"))
                 {
@@ -427,9 +427,9 @@ namespace GuardianLocalServerSrvc
                 param += clientKey;
                 param += "&userKey=";
                 param += WebUtility.UrlEncode(idList[0].ToString());
-                var login_stomp = WebsocketUtils.StompWS(guardianWbscoket + "/ws/v3/app/websocket" + param, socketTimeout);
+                var loginStomp = WebsocketUtils.StompWS(guardianWebsocket + "/ws/v3/app/websocket" + param, socketTimeout);
 
-                if (login_stomp.HasValues == false)
+                if (loginStomp.HasValues == false)
                 {
                     return new BaseResult
                     {
@@ -441,7 +441,7 @@ namespace GuardianLocalServerSrvc
                 var loginResult = HttpUtils.GetGuardian(guardianHost + "/api/v3/auth" + param);
 
                 LoggingUtils.DebugLogOnly("Received Authentication Token: \n" + loginResult.ToString(), LoggingUtils.LogLevel.DEBUG);
-                switch (login_stomp["status"].ToString().ToUpper())
+                switch (loginStomp["status"].ToString().ToUpper())
                 {
                     case "AUTHCOMPLETED":
                         if (loginResult["rtCode"].ToString() == "0")
@@ -588,7 +588,7 @@ namespace GuardianLocalServerSrvc
             param += clientKey;
             param += "&userKey=";
             param += WebUtility.UrlEncode(req["guardianId"].ToString());
-            var stomp = WebsocketUtils.StompWS(guardianWbscoket + "/ws/v3/app/websocket" + param, socketTimeout);
+            var stomp = WebsocketUtils.StompWS(guardianWebsocket + "/ws/v3/app/websocket" + param, socketTimeout);
             LoggingUtils.DebugLogOnly("--------------------------------------------", LoggingUtils.LogLevel.DEBUG);
             LoggingUtils.DebugLogOnly("--------Authentication Process Finished-----", LoggingUtils.LogLevel.DEBUG);
             LoggingUtils.DebugLogOnly("--------------------------------------------", LoggingUtils.LogLevel.DEBUG);

@@ -23,7 +23,7 @@ namespace GuardianLocalServerSrvc.Utils
         }
         public static void DebugLogOnly(string message, LogLevel Level)
         {
-            if (message.Contains("[{") && message.Contains("}]"))//For masking purpyse
+            if (message.Contains("[{") && message.Contains("}]"))//For masking purpose
             {
                 int startIndexJsonContent = message.IndexOf("{");
                 int endIndexJsonContent = message.LastIndexOf("}");

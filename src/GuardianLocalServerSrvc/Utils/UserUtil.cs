@@ -19,13 +19,13 @@ namespace GuardianLocalServerSrvc.Utils
         public static JArray GetRelevantGuardianID(string domain, string userId)
         {
             var query = ds.TB_GuardianAcc.Select("FK_Domain = '" + domain.Replace("'", "''") + "' AND FK_UserID = '" + userId.Replace("'", "''") + "'");
-            JArray User_Guardian_List = new JArray();
+            JArray guardianIdList = new JArray();
             foreach(var acc in query)
             {
                 var guardianId = ds.TB_GuardianId.FindByGuardianID(acc["FK_GuardianID"].ToString()).WrittenGuardianID;
-                User_Guardian_List.Add(guardianId);
+                guardianIdList.Add(guardianId);
             }
-            return User_Guardian_List;
+            return guardianIdList;
         }
 
         public static GuardianDSNN.TB_GuardianAccRow GetGuardianAccRow(string domain, string userId, string guardianId)
