@@ -228,8 +228,8 @@ namespace GuardianTests
         {
             Assert.Equal(Text.EN.GotoGuardianUpdater, Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text);
             OutsideTheTestContext(() => form.SyncLanguage("ko-KR"));
-            Assert.Equal(Text.KR.GotoGuardianUpdater + "|" + Text.KR.Snooze_e,
-                Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>(form, "snoozeeToolStripMenuItem").Text);
+            Assert.Equal(Text.KR.GotoGuardianUpdater + "|" + Text.KR.SnoozeOneHour,
+                Field<ToolStripMenuItem>(form, "goToGuardianUpdaterToolStripMenuItem").Text + "|" + Field<ToolStripMenuItem>(form, "oneHourToolStripMenuItem").Text);
             OutsideTheTestContext(() => form.SyncLanguage("en-US"));
         }
 
@@ -266,8 +266,8 @@ namespace GuardianTests
         {
             var intervals = new Dictionary<string, string>
             {
-                { "snoozeaToolStripMenuItem", "30000" }, { "snoozebToolStripMenuItem", "60000" }, { "snoozecToolStripMenuItem", "300000" },
-                { "snoozedToolStripMenuItem", "600000" }, { "snoozeeToolStripMenuItem", "3600000" }
+                { "thirtySecondToolStripMenuItem", "30000" }, { "oneMinToolStripMenuItem", "60000" }, { "fiveMinToolStripMenuItem", "300000" },
+                { "tenMinToolStripMenuItem", "600000" }, { "oneHourToolStripMenuItem", "3600000" }
             };
             File.WriteAllText(Path.Combine(Dir, "config.json"), TestLocalServer.WriteConfig(Dir).ToString());
             foreach (var item in intervals)

@@ -9,11 +9,11 @@ namespace GuardianUpdateChecker
     {
         public static string Encrypt(string domain, string userid, string data)
         {
-            RijndaelManaged AES256 = new RijndaelManaged();
-            AES256.KeySize = 256;
-            AES256.BlockSize = 128;
-            AES256.Mode = CipherMode.CBC;
-            AES256.Padding = PaddingMode.PKCS7;
+            RijndaelManaged aes = new RijndaelManaged();
+            aes.KeySize = 256;
+            aes.BlockSize = 128;
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
 
             byte[] salt = Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
             SHA256Managed sha = new SHA256Managed();
@@ -22,7 +22,7 @@ namespace GuardianUpdateChecker
 
             var key = new Rfc2898DeriveBytes(salt, shaPassword, 65535, HashAlgorithmName.SHA256);
 
-            ICryptoTransform encryptor = AES256.CreateEncryptor(key.GetBytes(AES256.KeySize / 8), key.GetBytes(AES256.BlockSize / 8));
+            ICryptoTransform encryptor = aes.CreateEncryptor(key.GetBytes(aes.KeySize / 8), key.GetBytes(aes.BlockSize / 8));
 
             byte[] encrypted = null;
             using (MemoryStream ms = new MemoryStream())
@@ -41,11 +41,11 @@ namespace GuardianUpdateChecker
 
         public static string Decrypt(string domain, string userid, string data)
         {
-            RijndaelManaged AES256 = new RijndaelManaged();
-            AES256.KeySize = 256;
-            AES256.BlockSize = 128;
-            AES256.Mode = CipherMode.CBC;
-            AES256.Padding = PaddingMode.PKCS7;
+            RijndaelManaged aes = new RijndaelManaged();
+            aes.KeySize = 256;
+            aes.BlockSize = 128;
+            aes.Mode = CipherMode.CBC;
+            aes.Padding = PaddingMode.PKCS7;
 
             byte[] salt = Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
             SHA256Managed sha = new SHA256Managed();
@@ -54,7 +54,7 @@ namespace GuardianUpdateChecker
 
             var key = new Rfc2898DeriveBytes(salt, shaPassword, 65535, HashAlgorithmName.SHA256);
 
-            ICryptoTransform decryptor = AES256.CreateDecryptor(key.GetBytes(AES256.KeySize / 8), key.GetBytes(AES256.BlockSize / 8));
+            ICryptoTransform decryptor = aes.CreateDecryptor(key.GetBytes(aes.KeySize / 8), key.GetBytes(aes.BlockSize / 8));
 
             byte[] decrypted = null;
             using (MemoryStream ms = new MemoryStream())

@@ -25,11 +25,11 @@ namespace GuardianUpdateChecker
             this.goToGuardianUpdaterToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.exitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.snoozeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.snoozeaToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.snoozebToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.snoozecToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.snoozedToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.snoozeeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.thirtySecondToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.oneMinToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.fiveMinToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.tenMinToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.oneHourToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.metroStyleManager = new MetroFramework.Components.MetroStyleManager(this.components);
             this.contextMenuStrip.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.metroStyleManager)).BeginInit();
@@ -78,49 +78,49 @@ namespace GuardianUpdateChecker
             // snoozeToolStripMenuItem
             // 
             this.snoozeToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.snoozeaToolStripMenuItem,
-            this.snoozebToolStripMenuItem,
-            this.snoozecToolStripMenuItem,
-            this.snoozedToolStripMenuItem,
-            this.snoozeeToolStripMenuItem});
+            this.thirtySecondToolStripMenuItem,
+            this.oneMinToolStripMenuItem,
+            this.fiveMinToolStripMenuItem,
+            this.tenMinToolStripMenuItem,
+            this.oneHourToolStripMenuItem});
             this.snoozeToolStripMenuItem.Name = "snoozeToolStripMenuItem";
             this.snoozeToolStripMenuItem.Size = new System.Drawing.Size(204, 22);
             this.snoozeToolStripMenuItem.Text = "Snooze";
             // 
-            // snoozeaToolStripMenuItem
+            // thirtySecondToolStripMenuItem
             // 
-            this.snoozeaToolStripMenuItem.Name = "snoozeaToolStripMenuItem";
-            this.snoozeaToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
-            this.snoozeaToolStripMenuItem.Text = "30 Second";
-            this.snoozeaToolStripMenuItem.Click += new System.EventHandler(this.ThirtySecondToolStripMenuItem_Click);
+            this.thirtySecondToolStripMenuItem.Name = "thirtySecondToolStripMenuItem";
+            this.thirtySecondToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
+            this.thirtySecondToolStripMenuItem.Text = "30 Second";
+            this.thirtySecondToolStripMenuItem.Click += new System.EventHandler(this.ThirtySecondToolStripMenuItem_Click);
             // 
-            // snoozebToolStripMenuItem
+            // oneMinToolStripMenuItem
             // 
-            this.snoozebToolStripMenuItem.Name = "snoozebToolStripMenuItem";
-            this.snoozebToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
-            this.snoozebToolStripMenuItem.Text = "1 Min";
-            this.snoozebToolStripMenuItem.Click += new System.EventHandler(this.OneMinToolStripMenuItem_Click);
+            this.oneMinToolStripMenuItem.Name = "oneMinToolStripMenuItem";
+            this.oneMinToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
+            this.oneMinToolStripMenuItem.Text = "1 Min";
+            this.oneMinToolStripMenuItem.Click += new System.EventHandler(this.OneMinToolStripMenuItem_Click);
             // 
-            // snoozecToolStripMenuItem
+            // fiveMinToolStripMenuItem
             // 
-            this.snoozecToolStripMenuItem.Name = "snoozecToolStripMenuItem";
-            this.snoozecToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
-            this.snoozecToolStripMenuItem.Text = "5 Min";
-            this.snoozecToolStripMenuItem.Click += new System.EventHandler(this.FiveMinToolStripMenuItem_Click);
+            this.fiveMinToolStripMenuItem.Name = "fiveMinToolStripMenuItem";
+            this.fiveMinToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
+            this.fiveMinToolStripMenuItem.Text = "5 Min";
+            this.fiveMinToolStripMenuItem.Click += new System.EventHandler(this.FiveMinToolStripMenuItem_Click);
             // 
-            // snoozedToolStripMenuItem
+            // tenMinToolStripMenuItem
             // 
-            this.snoozedToolStripMenuItem.Name = "snoozedToolStripMenuItem";
-            this.snoozedToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
-            this.snoozedToolStripMenuItem.Text = "10 Min";
-            this.snoozedToolStripMenuItem.Click += new System.EventHandler(this.TenMinToolStripMenuItem_Click);
+            this.tenMinToolStripMenuItem.Name = "tenMinToolStripMenuItem";
+            this.tenMinToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
+            this.tenMinToolStripMenuItem.Text = "10 Min";
+            this.tenMinToolStripMenuItem.Click += new System.EventHandler(this.TenMinToolStripMenuItem_Click);
             // 
-            // snoozeeToolStripMenuItem
+            // oneHourToolStripMenuItem
             // 
-            this.snoozeeToolStripMenuItem.Name = "snoozeeToolStripMenuItem";
-            this.snoozeeToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
-            this.snoozeeToolStripMenuItem.Text = "1 Hour";
-            this.snoozeeToolStripMenuItem.Click += new System.EventHandler(this.OneHourToolStripMenuItem_Click);
+            this.oneHourToolStripMenuItem.Name = "oneHourToolStripMenuItem";
+            this.oneHourToolStripMenuItem.Size = new System.Drawing.Size(180, 22);
+            this.oneHourToolStripMenuItem.Text = "1 Hour";
+            this.oneHourToolStripMenuItem.Click += new System.EventHandler(this.OneHourToolStripMenuItem_Click);
             // 
             // metroStyleManager
             // 
@@ -151,11 +151,11 @@ namespace GuardianUpdateChecker
         private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem goToGuardianUpdaterToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem snoozeToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem snoozebToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem snoozecToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem snoozedToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem snoozeeToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem snoozeaToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem oneMinToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem fiveMinToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem tenMinToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem oneHourToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem thirtySecondToolStripMenuItem;
         private MetroFramework.Components.MetroStyleManager metroStyleManager;
     }
 }

@@ -49,12 +49,12 @@ namespace GuardianUpdateChecker
             InitializeComponent();
             
             // Get the current system culture info.
-            System.Globalization.CultureInfo newLanguage = System.Globalization.CultureInfo.CurrentUICulture;
+            System.Globalization.CultureInfo currentCulture = System.Globalization.CultureInfo.CurrentUICulture;
 
             log.Debug("Update Checker Is Running");
 
             server.Bind();
-            this.SyncLanguage(newLanguage.Name);
+            this.SyncLanguage(currentCulture.Name);
 
             if (args.Length != 0 && args[0].ToLower() == "updatecomplete")
             {
@@ -114,11 +114,11 @@ namespace GuardianUpdateChecker
                 goToGuardianManagerToolStripMenuItem.Text = Resources.KR.GotoGuardianManager;
                 exitToolStripMenuItem.Text = Resources.KR.Exit;
                 snoozeToolStripMenuItem.Text = Resources.KR.Snooze;
-                snoozeaToolStripMenuItem.Text = Resources.KR.Snooze_a;
-                snoozebToolStripMenuItem.Text = Resources.KR.Snooze_b;
-                snoozecToolStripMenuItem.Text = Resources.KR.Snooze_c;
-                snoozedToolStripMenuItem.Text = Resources.KR.Snooze_d;
-                snoozeeToolStripMenuItem.Text = Resources.KR.Snooze_e;
+                thirtySecondToolStripMenuItem.Text = Resources.KR.SnoozeThirtySecond;
+                oneMinToolStripMenuItem.Text = Resources.KR.SnoozeOneMin;
+                fiveMinToolStripMenuItem.Text = Resources.KR.SnoozeFiveMin;
+                tenMinToolStripMenuItem.Text = Resources.KR.SnoozeTenMin;
+                oneHourToolStripMenuItem.Text = Resources.KR.SnoozeOneHour;
             }
             else
             {
@@ -127,11 +127,11 @@ namespace GuardianUpdateChecker
                 goToGuardianManagerToolStripMenuItem.Text = Resources.EN.GotoGuardianManager;
                 exitToolStripMenuItem.Text = Resources.EN.Exit;
                 snoozeToolStripMenuItem.Text = Resources.EN.Snooze;
-                snoozeaToolStripMenuItem.Text = Resources.EN.Snooze_a;
-                snoozebToolStripMenuItem.Text = Resources.EN.Snooze_b;
-                snoozecToolStripMenuItem.Text = Resources.EN.Snooze_c;
-                snoozedToolStripMenuItem.Text = Resources.EN.Snooze_d;
-                snoozeeToolStripMenuItem.Text = Resources.EN.Snooze_e;
+                thirtySecondToolStripMenuItem.Text = Resources.EN.SnoozeThirtySecond;
+                oneMinToolStripMenuItem.Text = Resources.EN.SnoozeOneMin;
+                fiveMinToolStripMenuItem.Text = Resources.EN.SnoozeFiveMin;
+                tenMinToolStripMenuItem.Text = Resources.EN.SnoozeTenMin;
+                oneHourToolStripMenuItem.Text = Resources.EN.SnoozeOneHour;
             }
         }
 
@@ -405,7 +405,6 @@ namespace GuardianUpdateChecker
                                         updateVersion = new Version(reader.Value);
                                         break;
                                     case "url":
-                                        string url = reader.Value;
                                         break;
                                 }
                             }
@@ -437,19 +436,19 @@ namespace GuardianUpdateChecker
 
         private void PopUpOnNextEpoch()
         {
-            DateTime tomorrow = DateTime.Now.AddMilliseconds(this.checkTimeGap);
-            if (tomorrow.Hour != DateTime.Now.Hour)
+            DateTime nextCheck = DateTime.Now.AddMilliseconds(this.checkTimeGap);
+            if (nextCheck.Hour != DateTime.Now.Hour)
             {
-                DateTime theHour = new DateTime(tomorrow.Year, tomorrow.Month, tomorrow.Day, tomorrow.Hour, 0, 0);
+                DateTime theHour = new DateTime(nextCheck.Year, nextCheck.Month, nextCheck.Day, nextCheck.Hour, 0, 0);
                 int dtDiffval = (int)theHour.Subtract(DateTime.Now).TotalMilliseconds;
 
                 SetWaitingTimeForThePopUp(dtDiffval);
             }
             else
             {
-                if (tomorrow.Minute == 0)
+                if (nextCheck.Minute == 0)
                 {
-                    DateTime theMin = new DateTime(tomorrow.Year, tomorrow.Month, tomorrow.Day, tomorrow.Hour, 0, 0);
+                    DateTime theMin = new DateTime(nextCheck.Year, nextCheck.Month, nextCheck.Day, nextCheck.Hour, 0, 0);
                     int dtDiffval = (int)theMin.Subtract(DateTime.Now).TotalMilliseconds;
 
                     SetWaitingTimeForThePopUp(dtDiffval);

@@ -21,7 +21,7 @@ namespace GuardianUpdateChecker
         public static string updateAddress = "https://updates.example/GFW";
         public static string xmlDB = "/version.xml";
 
-        NetMQ.Sockets.ResponseSocket rSocket = new NetMQ.Sockets.ResponseSocket();
+        NetMQ.Sockets.ResponseSocket respSocket = new NetMQ.Sockets.ResponseSocket();
 
         private static GServer server = new GServer();
         private static NetMQ.Sockets.RequestSocket socket;
@@ -46,7 +46,7 @@ namespace GuardianUpdateChecker
         {
             try
             {
-                rSocket.Bind(updaterRespAddr);
+                respSocket.Bind(updaterRespAddr);
                 log.Debug("GuardianUpdateChecker is Running on: " + updaterRespAddr + " and LocalServer on: " + guardianLocalServerAddr + " and the UpdateAddress is on: " + updateAddress);
             }
             catch (Exception e)
@@ -83,11 +83,11 @@ namespace GuardianUpdateChecker
 
         public JObject PwdChangeNotifResp()
         {
-            JObject obj = JObject.Parse(rSocket.ReceiveFrameString());
+            JObject obj = JObject.Parse(respSocket.ReceiveFrameString());
 
             log.Info("Receive PwdNotifResp from GuardianLocalServer: " + obj.ToString());
 
-            rSocket.SendFrame(Encoding.UTF8.GetBytes(obj.ToString()));
+            respSocket.SendFrame(Encoding.UTF8.GetBytes(obj.ToString()));
             log.Info("Send data back to LocalServer: " + obj.ToString());
 
             if (obj["rcod"].Value<int>() == 0)

@@ -32,8 +32,8 @@ namespace GuardianUpdateChecker
             // Step 2. Create targets and add them to the configuration 
             FileTarget fileTarget = new FileTarget("GuardianUpdateChecker")
             {
-                FileName = (NLog.Layouts.Layout)infoLogFilePath,
-                Layout = (NLog.Layouts.Layout)"${longdate}|${level:uppercase=true}|${threadid}|${logger} - ${message}",
+                FileName = infoLogFilePath,
+                Layout = "${longdate}|${level:uppercase=true}|${threadid}|${logger} - ${message}",
                 CreateDirs = true,
                 Encoding = System.Text.Encoding.UTF8,
             };
