@@ -35,8 +35,8 @@ namespace GuardianUpdater
             // Step 2. Create targets and add them to the configuration 
             FileTarget fileTarget = new FileTarget("GuardianUpdater")
             {
-                FileName = (NLog.Layouts.Layout)infoLogFilePath,
-                Layout = (NLog.Layouts.Layout)"${longdate}|${level:uppercase=true}|${threadid}|${logger} - ${message}",
+                FileName = infoLogFilePath,
+                Layout = "${longdate}|${level:uppercase=true}|${threadid}|${logger} - ${message}",
                 CreateDirs = true,
                 Encoding = System.Text.Encoding.UTF8,
             };
@@ -124,7 +124,6 @@ namespace GuardianUpdater
                 {
                     // Freeze the main EXE and wait for the crash reporter to finish
                     exeProcess.WaitForExit();
-                    int returnValue = exeProcess.ExitCode;
                 }
                 throw;
             }

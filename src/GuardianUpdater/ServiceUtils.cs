@@ -13,15 +13,15 @@ namespace GuardianUpdater
             ServiceController service = new ServiceController(serviceName);
             try
             {
-                int millisec1 = Environment.TickCount;
+                int startTick = Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
                 // count the rest of the timeout
-                int millisec2 = Environment.TickCount;
-                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (millisec2 - millisec1));
+                int stoppedTick = Environment.TickCount;
+                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stoppedTick - startTick));
 
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
