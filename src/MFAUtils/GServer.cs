@@ -25,7 +25,7 @@ namespace MFAUtils
         private static string authPlatform;
         private static int qrCodeTimeOut;
         private JObject globalMFAResult = new JObject();
-        private static string guardianWbSocket;
+        private static string guardianWebsocket;
         private static string socketStatusTopic;
         private static RequestSocket socket;
         public static void SetConfig(JObject obj)
@@ -41,15 +41,15 @@ namespace MFAUtils
 
             if (guardianHost.Contains("https"))
             {
-                guardianWbSocket = guardianHost.Replace("https", "wss");
+                guardianWebsocket = guardianHost.Replace("https", "wss");
             }
             else if (guardianHost.Contains("http"))
             {
-                guardianWbSocket = guardianHost.Replace("http", "ws");
+                guardianWebsocket = guardianHost.Replace("http", "ws");
             }
             else
             {
-                guardianWbSocket = "ws://" + guardianHost;
+                guardianWebsocket = "ws://" + guardianHost;
             }
         }
 
@@ -93,11 +93,11 @@ namespace MFAUtils
             string url = "/api/v3/qr/generate" + "?clientKey=" + clientKey;
             url += "&authPlatform=" + authPlatform;
             Console.WriteLine("Generate QR URL:" + url);
-            JObject response_a = GetGuardian(guardianHost + url);
+            JObject qrResponse = GetGuardian(guardianHost + url);
 
-            log.Debug("QR HTTP get value: " + response_a?.ToString());
+            log.Debug("QR HTTP get value: " + qrResponse?.ToString());
 
-            return response_a;
+            return qrResponse;
         }
 
         public JObject QRAuthStomp(string qrId)
@@ -107,18 +107,15 @@ namespace MFAUtils
             string path = "?qrId=";
             path += WebUtility.UrlEncode(qrId);
 
-            string path_a = guardianWbSocket + "/ws/v3/app/qr/websocket";
-            path_a += path;
+            string wsUrl = guardianWebsocket + "/ws/v3/app/qr/websocket";
+            wsUrl += path;
 
-            // SOCKET_TIMEOUT
             JObject socketReply = new JObject();
-            DateTime socketStartTime = DateTime.Now;
-            socketStartTime = socketStartTime.AddMilliseconds(qrCodeTimeOut);
 
-            log.Debug("Websocket URL: " + path_a);
+            log.Debug("Websocket URL: " + wsUrl);
             try
             {
-                socketReply = StompWS(path_a,qrCodeTimeOut);
+                socketReply = StompWS(wsUrl,qrCodeTimeOut);
 
                 if (socketReply.ContainsKey("userKey") && socketReply["userKey"].ToString() != "")
                 {
@@ -290,12 +287,12 @@ namespace MFAUtils
                 path += "&userKey=";
                 path += WebUtility.UrlEncode(userKey);
 
-                string url_w = (guardianHost.Contains("https") == true ? guardianHost.Replace("https", "wss") : guardianHost.Replace("http", "ws")) + "/ws/v3/app/websocket";
-                url_w += path;
+                string wsUrl = (guardianHost.Contains("https") == true ? guardianHost.Replace("https", "wss") : guardianHost.Replace("http", "ws")) + "/ws/v3/app/websocket";
+                wsUrl += path;
 
                 // SOCKET_TIMEOUT
                 int socketTimeOutMilSec = 30000;
-                JObject socketReply = StompWS(url_w, socketTimeOutMilSec);
+                JObject socketReply = StompWS(wsUrl, socketTimeOutMilSec);
 
                 log.Debug("---------------------------------------------");
                 log.Debug("-----Authentication Process Finished---------");
@@ -339,12 +336,12 @@ namespace MFAUtils
 
 
 
-        private JObject StompWS(string finalUrl, int SOCKET_TIMEOUT)
+        private JObject StompWS(string finalUrl, int timeoutMs)
         {
             JObject finalObj = new JObject();
 
-            DateTime socketStartTime = DateTime.Now;
-            socketStartTime = socketStartTime.AddMilliseconds(SOCKET_TIMEOUT);
+            DateTime socketDeadline = DateTime.Now;
+            socketDeadline = socketDeadline.AddMilliseconds(timeoutMs);
             
             
 
@@ -365,7 +362,7 @@ namespace MFAUtils
 
                     if (startIndex >= 0)
                     {
-                        msgObject = JObject.Parse(e.Data.Substring(startIndex, (endIndex - startIndex)).ToString());
+                        msgObject = JObject.Parse(e.Data.Substring(startIndex, (endIndex - startIndex)));
 
                         if (msgObject["status"].ToString().ToUpper() == "AUTHCOMPLETED")
                         {
@@ -416,7 +413,7 @@ namespace MFAUtils
                         return finalObj;
                     }
                 }
-                while (DateTime.Now < socketStartTime);
+                while (DateTime.Now < socketDeadline);
 
                 ws.Close(CloseStatusCode.Normal, "Authentication Is Finished");
             }

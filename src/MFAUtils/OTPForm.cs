@@ -16,7 +16,7 @@ namespace MFAUtils {
         private void BtnYes_Click(object sender, EventArgs e) {
             bool allNumber = false;
             for (int i = 0; i < collectedArr.Length; i++) {
-                if (GetTextBoxBasedOnItt(i).Text != null && GetTextBoxBasedOnItt(i).Text != "") {
+                if (GetTextBoxBasedOnIndex(i).Text != null && GetTextBoxBasedOnIndex(i).Text != "") {
                     allNumber = true;
                 } else {
                     allNumber = false;
@@ -38,18 +38,18 @@ namespace MFAUtils {
             e.Handled = true;
             TextBox txtBox = (TextBox)sender;
             if (e.KeyChar >= '0' && e.KeyChar <= '9') {
-                collectedArr[GetIntFromBoxName(txtBox.Name.ToString())] = e.KeyChar.ToString();
+                collectedArr[GetIntFromBoxName(txtBox.Name)] = e.KeyChar.ToString();
                 txtBox.Text = e.KeyChar.ToString();
             }
 
-            int itt = 0;
-            for (; itt < collectedArr.Length; itt++)
-                if (collectedArr[itt] == "" || collectedArr[itt] == null) {
+            int index = 0;
+            for (; index < collectedArr.Length; index++)
+                if (collectedArr[index] == "" || collectedArr[index] == null) {
                     break;
                 }
 
-            if (itt < 6 && itt > -1) GetTextBoxBasedOnItt(itt).Focus();
-            if (itt == 6) {
+            if (index < collectedArr.Length && index > -1) GetTextBoxBasedOnIndex(index).Focus();
+            if (index == collectedArr.Length) {
                 btnYes.Focus();
             }
         }
@@ -64,22 +64,22 @@ namespace MFAUtils {
 
         private void OtpTextBox_KeyDown(object sender, KeyEventArgs e) {
             TextBox txtBox = (TextBox)sender;
-            int itt = GetIntFromBoxName(txtBox.Name.ToString());
+            int index = GetIntFromBoxName(txtBox.Name);
             bool caught = true;
 
             switch (e.KeyCode) {
                 case Keys.Left:
-                    itt--;
+                    index--;
                     break;
                 case Keys.Right:
-                    itt++;
+                    index++;
                     break;
                 case Keys.Back:
-                    collectedArr[itt] = "";
-                    itt--;
+                    collectedArr[index] = "";
+                    index--;
                     break;
                 case Keys.Delete:
-                    collectedArr[itt] = "";
+                    collectedArr[index] = "";
                     break;
                 case Keys.Return:
                     break;
@@ -88,7 +88,7 @@ namespace MFAUtils {
                     break;
             }
 
-            if (caught && itt < 6 && itt > -1) GetTextBoxBasedOnItt(itt).Focus();
+            if (caught && index < collectedArr.Length && index > -1) GetTextBoxBasedOnIndex(index).Focus();
         }
 
         #endregion
@@ -114,8 +114,8 @@ namespace MFAUtils {
             return -1;
         }
 
-        private Control GetTextBoxBasedOnItt(int itt) {
-            switch (itt) {
+        private Control GetTextBoxBasedOnIndex(int index) {
+            switch (index) {
                 case 0:
                     return this.OTP0;
                 case 1:

@@ -83,7 +83,7 @@ namespace MFAUtils
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
-                Application.AddMessageFilter(new TestMessageFilter());
+                Application.AddMessageFilter(new CloseMessageFilter());
                 if (args.Length < 1)
                 {
                     m_QRCodeForm = new QRCodeForm(args);
@@ -121,17 +121,16 @@ namespace MFAUtils
 
                 ProcessStartInfo startinfo = new ProcessStartInfo();
                 startinfo.Arguments = " mfautils ";
-                String[] path1 = System.Reflection.Assembly.GetEntryAssembly().Location.Split('\\');
+                String[] executingPath = System.Reflection.Assembly.GetEntryAssembly().Location.Split('\\');
                 string filepath = "";
-                for (int i = 0; i < path1.Length - 1; i++)
-                    filepath = filepath + path1[i] + "\\";
+                for (int i = 0; i < executingPath.Length - 1; i++)
+                    filepath = filepath + executingPath[i] + "\\";
                 startinfo.FileName = Path.Combine(filepath, "GuardianCrashReporter.exe");
                 startinfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startinfo.CreateNoWindow = true;
                 using (Process exeProcess = Process.Start(startinfo))
                 {
                     exeProcess.WaitForExit();
-                    int exitCode = exeProcess.ExitCode;
                 }
 
                 throw;
@@ -140,7 +139,7 @@ namespace MFAUtils
         [System.Security.Permissions.SecurityPermission(
 System.Security.Permissions.SecurityAction.LinkDemand,
 Flags = System.Security.Permissions.SecurityPermissionFlag.UnmanagedCode)]
-        private class TestMessageFilter : IMessageFilter
+        private class CloseMessageFilter : IMessageFilter
         {
             public bool PreFilterMessage(ref Message m)
             {

@@ -127,7 +127,7 @@ namespace MFAUtils
             this.ShadowType = MetroFramework.Forms.MetroFormShadowType.None;
             this.Style = MetroFramework.MetroColorStyle.White;
             this.TopMost = true;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.From_Closing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form_Closing);
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Form_Closed);
             ((System.ComponentModel.ISupportInitialize)(this.QRCodeBoxOuter)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.ClockImg)).EndInit();

@@ -31,7 +31,7 @@ namespace MFAUtils
         private readonly int qrCodeTimeOutInS = 59;
         private bool alreadyPerformDelete;
         private bool mustPerformDelete;
-        CancellationTokenSource cToken;
+        CancellationTokenSource countDownCts;
 
 
         public QRCodeForm(string[] args)
@@ -100,13 +100,13 @@ namespace MFAUtils
 
                 qrId = resData["data"]["qrId"].ToString();
 
-                cToken = new CancellationTokenSource();
+                countDownCts = new CancellationTokenSource();
 
                 _ = Task.Run(async () =>
-                                await CountDownRoutine(cToken.Token), cToken.Token);
+                                await CountDownRoutine(countDownCts.Token), countDownCts.Token);
 
                 int resCode = await Task.Run(() => DoQRAuth(resData["data"]["qrId"].ToString()));
-                cToken.Cancel();
+                countDownCts.Cancel();
 
                 if (resCode == 0)
                 {
@@ -128,7 +128,7 @@ namespace MFAUtils
                             msg = EN.ErrorTimeout;
                             title = EN.ErrorFailed;
                         }
-                        cToken.Cancel();
+                        countDownCts.Cancel();
                         TopMost = false;
                         List<string> responseString = new List<string>();
                         responseString.Add(title);
@@ -170,7 +170,7 @@ namespace MFAUtils
                             title = EN.ErrorFailed;
                         }
                     }
-                    cToken.Cancel();
+                    countDownCts.Cancel();
                     TopMost = false;
                     List<string> responseStringClose = new List<string>();
                     responseStringClose.Add(title);
@@ -311,7 +311,7 @@ namespace MFAUtils
         private void CancelQR_Click(object sender, EventArgs e)
         {
             JObject resData = server.DelDirectQR(qrId);
-            cToken?.Cancel();
+            countDownCts?.Cancel();
             alreadyPerformDelete = true;
             if (resData.Value<int>("rcod") == 0) 
             {
@@ -319,7 +319,7 @@ namespace MFAUtils
             }
             else
             {
-                cToken?.Cancel();
+                countDownCts?.Cancel();
                 this.Close();
             }
         }
@@ -330,7 +330,7 @@ namespace MFAUtils
             return authResData.Value<int>("rtCode");
         }
 
-        private void From_Closing(object sender, FormClosingEventArgs e)
+        private void Form_Closing(object sender, FormClosingEventArgs e)
         {
             if (alreadyPerformDelete == false && mustPerformDelete == true)
             {
@@ -363,15 +363,15 @@ namespace MFAUtils
             C.Refresh();
             Application.DoEvents();
             Rectangle r = RectangleToScreen(this.ClientRectangle);
-            int t = r.Top - this.Top;
-            int l = r.Left - this.Left;
+            int borderHeight = r.Top - this.Top;
+            int borderWidth = r.Left - this.Left;
 
             var b = new Bitmap(Width, Height);
             DrawToBitmap(b, new Rectangle(0, 0, Width, Height));
 
 
             var b2 = new Bitmap(b);
-            var b3 = b2.Clone(new Rectangle(C.Location.X + l, C.Location.Y + t, C.Width, C.Height),
+            var b3 = b2.Clone(new Rectangle(C.Location.X + borderWidth, C.Location.Y + borderHeight, C.Width, C.Height),
                               b2.PixelFormat);
             b.Dispose();
             b2.Dispose();
